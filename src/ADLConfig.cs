@@ -155,7 +155,7 @@ namespace Mivatix.Gps
 
             serialConn.PortName = port;
             serialConn.BaudRate = baudrate;
-            serialConn.Parity = Parity.None;
+            serialConn.Parity = System.IO.Ports.Parity.None;
             serialConn.DataBits = 8;
             serialConn.StopBits = StopBits.One;
             serialConn.Handshake = Handshake.None;
@@ -748,6 +748,7 @@ namespace Mivatix.Gps
 
         private void msgGetPar(ref int index)
         {
+            MsgCounter.getPar += 1;
             Byte[] rData = msgBase(ref index, 1);
             if (rData != null)
             {
@@ -1114,6 +1115,7 @@ namespace Mivatix.Gps
 
         private void msgGetFreq(ref int index)
         {
+            MsgCounter.getFreq += 1;
             // Reply carries 5 bytes: a status byte, then the frequency as a big-endian 32-bit
             // integer. Frame length = 3 + 5 = 8.
             Byte[] rData = msgBase(ref index, 5);

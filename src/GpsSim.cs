@@ -447,6 +447,28 @@ namespace Mivatix.Gps
         }
 
         /// <summary>
+        /// Fixed PDOP, HDOP and VDOP
+        /// </summary>
+        public override float[] DOP
+        {
+            get
+            {
+                return new float[] { 1.8f, 0.9f, 1.5f };
+            }
+        }
+
+        /// <summary>
+        /// Gets the time of the simulated position
+        /// </summary>
+        public override DateTime UTC
+        {
+            get
+            {
+                return Main.UTC;
+            }
+        }
+
+        /// <summary>
         /// No used at the moment
         /// </summary>
         public override byte CPULoad

@@ -16,6 +16,8 @@ namespace Mivatix.Gps
         // Definitions
         private const double MPHPerKnot = 1.150779;
         private const double KPHPerKnot = 1.852;
+        public const byte CR = 0x0D;
+        public const byte NL = 0x0A;
 
         /// <summary>
         /// About pi/180; multiplying degrees by it gives radians.

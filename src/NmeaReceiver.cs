@@ -142,6 +142,16 @@ namespace Mivatix.Gps
       get { return (float)(nmea.sGPVTG.TrueTrack * Math.PI / 180.0); }
     }
 
+    public override PVT Aux1
+    {
+      get { return new PVT(); }
+    }
+
+    public override SatUsage Sats_Aux
+    {
+      get { return new SatUsage(); }
+    }
+
     public override float Heading_Aux1
     {
       get { return 0; }

@@ -61,11 +61,11 @@ namespace Mivatix.Gps
 
         #region Overridden Members
 
-        public override Common.PVT Main
+        public override PVT Main
         {
             get
             {
-                Common.PVT m = base.Main;
+                PVT m = base.Main;
 
                 // The fix counts as valid only when the solution type matches the selected mode,
                 // e.g. an RTK float solution in RTK mode gives no fix.
@@ -83,13 +83,13 @@ namespace Mivatix.Gps
             }
         }
 
-        public override Common.PVT Aux1
+        public override PVT Aux1
         {
             get
             {
                 // Copies the main solution so time, mode and fix flag match, then replaces only
                 // the position.
-                Common.PVT re = this.Main;
+                PVT re = this.Main;
                 Crs.Geodetic originalLLA = new Crs.Geodetic();
                 originalLLA.FromRadians(this.Main.geoPos.lat, this.Main.geoPos.lon, this.Main.geoPos.alt);
 
@@ -105,9 +105,9 @@ namespace Mivatix.Gps
             }
         }
 
-        public override Common.SatUsage Sats_Aux
+        public override SatUsage Sats_Aux
         {
-            get { return new Mivatix.Common.SatUsage();  }
+            get { return new SatUsage();  }
         }
 
         public override int RxState
@@ -136,9 +136,9 @@ namespace Mivatix.Gps
             set { }
         }
 
-        public override Common.LBandInfo LBAS
+        public override LBandInfo LBAS
         {
-            get { return new Mivatix.Common.LBandInfo(); }
+            get { return new LBandInfo(); }
         }
 
         public override void SetupAsRover(Common.DiffCorrType DiCoType, ChannelConfiguration ChannelConfig, string DiCoPort, int MaxAge, bool HighFixReliability, bool SBAS, bool GLONASS, bool GALILEO, bool PPP, bool VRS)

@@ -702,7 +702,7 @@ namespace Mivatix.Gps {
         /// <summary>Write response from PDL on serial port into the appropriate setting 
         /// variable.</summary>
         void msgGetPar(ref int index) {
-        // This handler does not increment MsgCounter.getPar, so that counter stays at 0.
+        MsgCounter.getPar = MsgCounter.getPar + 1;
         byte[] msg = msgBase(ref index, 1);
         if (msg != null) {
             switch (msg[0]) {

@@ -235,6 +235,14 @@ namespace Mivatix.Gps
             SaveCurrentConfiguration();
         }
 
+
+        /// <summary>
+        /// Sends a complete NTRIP connect command to the receiver
+        /// </summary>
+        public override void SetupNtripConnection(string DiCoPort, Common.DiffCorrType DiCoType, string GgaPort, int GgaInterval)
+        {
+            // There is no NTRIP connect command
+        }
         
         /// <summary>
         /// Selects which input DiCo information to use in the receiver

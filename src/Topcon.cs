@@ -148,6 +148,13 @@ namespace Mivatix.Gps
             commandStack.Add("dm");
         }
 
+        /// <summary>
+        /// This receiver keeps no message counters.
+        /// </summary>
+        public override void ResetMsgCounters()
+        {
+        }
+
         protected override void Parse()
         {
             int index = 0;
@@ -191,9 +198,9 @@ namespace Mivatix.Gps
                         case TPSid.BI: sBaseInfo.Parse(msgBlock); break;
                         case TPSid.DP: sDops.Parse(msgBlock); break;
                         case TPSid.BL: sBaseLine.Parse(msgBlock); break;
+                        case TPSid.VG: sGeoVelocity.Parse(msgBlock); break;
                         // EE packets are recognised so that they are skipped as whole packets, but
-                        // they are not decoded. VG is not listed in this switch, so velocity never
-                        // gets updated from received data.
+                        // they are not decoded.
                         case TPSid.EE: break;
                     }
 
@@ -373,6 +380,14 @@ namespace Mivatix.Gps
                 rSatUsage.gloUsed = sPosStat.gloUsed;
 
                 return rSatUsage;
+            }
+        }
+        public override PVT Aux1
+        {
+            get
+            {
+                PVT result = new PVT();
+                return result;
             }
         }
         public override SatUsage Sats_Aux
