@@ -99,6 +99,7 @@ namespace Mivatix.Gps
                 ReceiverStatus += obj.ReceiverStatus;
                 TrackingStatus += obj.TrackingStatus;
                 ChannelStatus += obj.ChannelStatus;
+                DiffCorrIn += obj.DiffCorrIn;
                 BaseStation += obj.BaseStation;
                 BaseVectorCart += obj.BaseVectorCart;
                 BaseVectorGeod += obj.BaseVectorGeod;
@@ -123,6 +124,7 @@ namespace Mivatix.Gps
                 if (obj.ReceiverStatus > 1) ReceiverStatus++;
                 if (obj.TrackingStatus > 1) TrackingStatus++;
                 if (obj.ChannelStatus > 1) ChannelStatus++;
+                if (obj.DiffCorrIn > 1) DiffCorrIn++;
                 if (obj.BaseStation > 1) BaseStation++;
                 if (obj.BaseVectorCart > 1) BaseVectorCart++;
                 if (obj.BaseVectorGeod > 1) BaseVectorGeod++;

@@ -1,0 +1,65 @@
+using System;
+using Mivatix.Common;
+using Xunit;
+
+namespace Mivatix.Gps.Tests
+{
+    public class TopconTests
+    {
+        private const double Lat = 50.5 * Math.PI / 180;
+        private const double Lon = 4.25 * Math.PI / 180;
+
+        [Fact]
+        public void LegacyEDecodesTpsMessages()
+        {
+            using (Device device = new Device(Device.Gps))
+            {
+                LegacyE receiver = new LegacyE(Device.LogFolder());
+                receiver.Port = Device.Program(Device.Gps);
+                receiver.Connect();
+                device.WaitFor("em,,/msg/jps/DL:2\n");
+
+                device.Write(Frame.Join(
+                    new Frame(13).Put(5, (byte)1).Put(8, (byte)12).Put(9, (byte)7).Put(10, (byte)10).Put(11, (byte)5).Tps("PS"),
+                    new Frame(18).Put(5, 0.9f).Put(9, 1.4f).Tps("DP"),
+                    new Frame(9).Put(5, 37230500).Tps("~~"),
+                    new Frame(5 + 24).Put(5, Frame.Ascii(",1,2,{A,C,27,2,500,3,99}")).Tps("DL")));
+
+                // Epochs 100 ms apart, moving north-east at 3 m/s each way; each one read on its own
+                for (int epoch = 0; epoch < 3; epoch++)
+                {
+                    int tow = 345600000 + 100 * epoch;
+                    device.Write(Frame.Join(
+                        new Frame(11).Put(5, tow).Put(9, (short)2400).Tps("GT"),
+                        new Frame(34).Put(5, Lat).Put(13, Lon).Put(21, 100.0).Put(33, (byte)4).Tps("PG"),
+                        new Frame(22).Put(5, 3f).Put(9, 3f).Tps("VG")));
+                    Device.Wait(() => receiver.Main.TOW == tow, 5000, "epoch " + epoch, receiver.Update);
+                }
+
+                PVT main = receiver.Main;
+                Assert.Equal(Lat, main.geoPos.lat);
+                Assert.Equal(Lon, main.geoPos.lon);
+                Assert.Equal(100.0, main.geoPos.alt);
+                Assert.Equal(SolutionType.Fixed, main.Mode);
+                Assert.True(main.PositionFix);
+                Assert.Equal(15, main.NrSV);
+                Assert.Equal(3f, main.geoVel.Ve);
+                Assert.Equal(3f, main.geoVel.Vn);
+                Assert.True(receiver.Speed > 0);
+                Assert.Equal(Math.PI / 4, receiver.Heading_Main, 5);
+
+                Assert.Equal(new[] { 0f, 0.9f, 1.4f }, receiver.DOP);
+                SatUsage sats = receiver.Sats_Main;
+                Assert.Equal(new[] { 12, 10, 7, 5 }, new int[] { sats.gpsAvail, sats.gpsUsed, sats.gloAvail, sats.gloUsed });
+                Assert.Equal(new TimeSpan(0, 0, 20, 30, 500), new TimeSpan(0, 0, receiver.UTC.Minute, receiver.UTC.Second, receiver.UTC.Millisecond));
+                BaseInfo baseInfo = receiver.Base;
+                Assert.Equal(27, baseInfo.BaseID);
+                Assert.Equal(DiffCorrType.CMR, baseInfo.DiffCorrType);
+                Assert.Equal(500, baseInfo.DiffCorrAccepted);
+                Assert.Equal(503, baseInfo.DiffCorrReceived);
+                Assert.Equal(2f, baseInfo.DiffCorrAge);
+                receiver.Dispose();
+            }
+        }
+    }
+}
