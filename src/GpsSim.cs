@@ -138,7 +138,7 @@ namespace Mivatix.Gps
             {
                 case "BASE":
                     if (ruleline.Length != 5)
-                        throw new Exception(String.Format("Invalid BASE rule on line {0}.", simPtr + 1));
+                        throw new Exception(String.Format("Invalid BASE rule on line {0}.", simPtr));
                     
                     simBaseInfo.BaseID = Int16.Parse(ruleline[1]);
                     // The field order is lon;lat;alt. Angles are converted from degrees to
@@ -151,7 +151,7 @@ namespace Mivatix.Gps
 
                 case "SPEED":
                     if (ruleline.Length != 2)
-                        throw new Exception(String.Format("Invalid SPEED rule on line {0}.", simPtr + 1));
+                        throw new Exception(String.Format("Invalid SPEED rule on line {0}.", simPtr));
 
                     simSpeed = Single.Parse(ruleline[1]);
 
@@ -169,7 +169,7 @@ namespace Mivatix.Gps
 
                 case "COORD":
                     if (ruleline.Length != 4)
-                        throw new Exception(String.Format("Invalid COORD rule on line {0}.", simPtr + 1));
+                        throw new Exception(String.Format("Invalid COORD rule on line {0}.", simPtr));
 
                     // Only goalCoord changes. The current position moves toward it in
                     // updateSimulator.
