@@ -210,7 +210,7 @@ namespace Mivatix.Gps
                 cntUnknownId++;
                 ++rxIdx;
             }
-            while (rxIdx != (rxBuffer.Length - 3));
+            while (rxIdx != (rxBuffer.Length - 2));
 
             // Prevent the buffer from becoming too large in memory
             if (rxBuffer.Length > 1000)

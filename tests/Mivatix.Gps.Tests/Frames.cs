@@ -98,5 +98,10 @@ namespace Mivatix.Gps.Tests
         {
             return Encoding.ASCII.GetBytes(text);
         }
+
+        public static string Latin1(byte[] bytes)
+        {
+            return Encoding.Latin1.GetString(bytes);
+        }
     }
 }
