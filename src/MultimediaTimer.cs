@@ -62,7 +62,7 @@ namespace Mivatix.Gps
             }
         }
 
-        public bool IsRunning
+        private bool IsRunning
         {
             get { return this.timerId != 0; }
         }

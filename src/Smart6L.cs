@@ -235,7 +235,6 @@ namespace Mivatix.Gps
             SaveCurrentConfiguration();
         }
 
-
         /// <summary>
         /// Sends a complete NTRIP connect command to the receiver
         /// </summary>

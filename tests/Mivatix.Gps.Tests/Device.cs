@@ -61,11 +61,6 @@ namespace Mivatix.Gps.Tests
             get { Drain(); return Encoding.Latin1.GetString(received.ToArray()); }
         }
 
-        public byte[] Bytes
-        {
-            get { Drain(); return received.ToArray(); }
-        }
-
         /// <summary>
         /// Waits until what the program sent contains text; fails after the timeout.
         /// </summary>

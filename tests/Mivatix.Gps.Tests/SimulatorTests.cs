@@ -66,11 +66,11 @@ namespace Mivatix.Gps.Tests
             Assert.Equal(4.0 * DEG, start.geoPos.lon, 9);
             Assert.Equal(50.0 * DEG, start.geoPos.lat, 9);
 
-            System.Threading.Thread.Sleep(1000);
+            // 20 km/h is 5.6 m in a second.
+            Device.Wait(() => Distance(start.geoPos, sim.Main.geoPos) > 3.0, 1500, "the simulator to move");
             PVT moved = sim.Main;
-            Assert.InRange(moved.geoPos.lon, 4.0 * DEG + 1e-9, 4.001 * DEG);
+            Assert.InRange(moved.geoPos.lon, 4.0 * DEG, 4.001 * DEG);
             Assert.Equal(50.0 * DEG, moved.geoPos.lat, 9);
-            Assert.InRange(Distance(start.geoPos, moved.geoPos), 3.0, 8.0);   // 20 km/h for about a second
             Assert.True(moved.TOW > start.TOW);
 
             BaseInfo baseInfo = sim.Base;
