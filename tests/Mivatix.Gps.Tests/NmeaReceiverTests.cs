@@ -12,7 +12,10 @@ namespace Mivatix.Gps.Tests
         private static string Epoch(int quality)
         {
             return Nmea.Sentence(string.Format("GPGGA,101530.00,5052.3456,N,00442.1234,E,{0},09,0.8,35.20,M,46.10,M,1.0,0024", quality)) + "\r\n" +
-                Nmea.Sentence("GPVTG,045.0,T,043.2,M,005.4,N,010.0,K,D") + "\r\n";
+                Nmea.Sentence("GPVTG,045.0,T,043.2,M,005.4,N,010.0,K,D") + "\r\n" +
+                Nmea.Sentence("GPGSA,A,3,02,05,07,40,,,,,,,,,1.6,0.8,1.4") + "\r\n" +
+                Nmea.Sentence("GPGSV,1,1,04,02,45,120,44,05,30,060,41,07,65,200,47,40,20,310,38") + "\r\n" +
+                Nmea.Sentence("GPZDA,101530.00,14,12,2026,00,00") + "\r\n";
         }
 
         [Fact]
@@ -72,7 +75,7 @@ namespace Mivatix.Gps.Tests
                     Device.Wait(() => receiver.CommandsInQueue == 0, 5000, name + " to send its commands");
 
                     device.Write(Epoch(entry.Item2));
-                    Device.Wait(() => receiver.Main.geoPos.lat != 0, 5000, name + " to decode the position", receiver.Update);
+                    Device.Wait(() => receiver.UTC.Year == 2026, 5000, name + " to decode the epoch", receiver.Update);
 
                     PVT main = receiver.Main;
                     Assert.Equal(Nmea.Rad(Lat), main.geoPos.lat, 9);
@@ -82,7 +85,12 @@ namespace Mivatix.Gps.Tests
                     Assert.True(main.PositionFix, name);
                     Assert.Equal(10f / 3.6f, receiver.Speed, 4);
                     Assert.Equal(Math.PI / 4, receiver.Heading_Main, 4);
-                    Assert.Equal(new TimeSpan(10, 15, 30), receiver.UTC.TimeOfDay);
+                    Assert.Equal(new DateTime(2026, 12, 14, 10, 15, 30), receiver.UTC);
+                    Assert.Equal(new[] { 1.6f, 0.8f, 1.4f }, receiver.DOP);
+                    Assert.Equal(new[] { 3, 1 }, new int[] { receiver.Sats_Main.gpsUsed, receiver.Sats_Main.sbasUsed });
+                    // SmartAG reports no base; the others take it from GGA.
+                    Assert.Equal(receiver is SmartAG ? 0 : 24, receiver.Base.BaseID);
+                    Assert.Equal(receiver is SmartAG ? 0f : 1f, receiver.Base.DiffCorrAge);
 
                     device.Clear();
                     receiver.Disconnect();

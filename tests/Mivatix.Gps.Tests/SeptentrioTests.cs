@@ -15,7 +15,7 @@ namespace Mivatix.Gps.Tests
         /// <summary>
         /// WGS84 ECEF of a point, for the base station blocks.
         /// </summary>
-        private static double[] Ecef(double lat, double lon, double alt)
+        internal static double[] Ecef(double lat, double lon, double alt)
         {
             double n = Constants.a / Math.Sqrt(1 - Constants.e2 * Math.Sin(lat) * Math.Sin(lat));
             return new[] { (n + alt) * Math.Cos(lat) * Math.Cos(lon), (n + alt) * Math.Cos(lat) * Math.Sin(lon),

@@ -19,11 +19,14 @@ namespace Mivatix.Gps.Tests
                 receiver.Connect();
                 device.WaitFor("em,,/msg/jps/DL:2\n");
 
+                // a base 1 km north of the rover
+                double[] baseEcef = SeptentrioTests.Ecef(Lat + 1000.0 / 6371000, Lon, 100);
                 device.Write(Frame.Join(
                     new Frame(13).Put(5, (byte)1).Put(8, (byte)12).Put(9, (byte)7).Put(10, (byte)10).Put(11, (byte)5).Tps("PS"),
                     new Frame(18).Put(5, 0.9f).Put(9, 1.4f).Tps("DP"),
                     new Frame(9).Put(5, 37230500).Tps("~~"),
-                    new Frame(5 + 24).Put(5, Frame.Ascii(",1,2,{A,C,27,2,500,3,99}")).Tps("DL")));
+                    new Frame(5 + 24).Put(5, Frame.Ascii(",1,2,{A,C,27,2,500,3,99}")).Tps("DL"),
+                    new Frame(30).Put(5, baseEcef[0]).Put(13, baseEcef[1]).Put(21, baseEcef[2]).Tps("BI")));
 
                 // Epochs 100 ms apart, moving north-east at 3 m/s each way; each one read on its own
                 for (int epoch = 0; epoch < 3; epoch++)
@@ -58,6 +61,8 @@ namespace Mivatix.Gps.Tests
                 Assert.Equal(500, baseInfo.DiffCorrAccepted);
                 Assert.Equal(503, baseInfo.DiffCorrReceived);
                 Assert.Equal(2f, baseInfo.DiffCorrAge);
+                Assert.Equal(Lat + 1000.0 / 6371000, baseInfo.BaseLLA.lat, 6);
+                Assert.InRange(baseInfo.BaseLine, 990f, 1010f);
                 receiver.Dispose();
             }
         }
