@@ -58,7 +58,8 @@ namespace Mivatix.Gps.Tests
                     "SNO curr off", "SSO curr off", "SCC HDF auto", "SPM 321", "SEM 10", "SMI 0.5", "SPI 1.0",
                     "SST GPS ON", "SSU GPS ON", "SFR RTK 0.1 4.4", "SCN COM2 all 15", "SCS COM2 19200 8 N 1 OFF", "SCF boot current",
                     "SOD COM4 1 5", "SNO COM4 2", "SCR COM4 off", "SCS COM4 38400",
-                    "SST GPS+SBAS ON", "SPM 5", "SEM 12", "RST 1" },
+                    "SST GPS+SBAS ON", "SPM 5", "SEM 12", "RST 1",
+                    "SCS COM2 19200", "SCS COM3 19200", "SCN COM2 all 20", "SOD COM3 1 50", "SNO COM3 GGA" },
                     Configure(device, polaRx, "SSO CURR " + 0x40089200, () =>
                     {
                         polaRx.SetupAsRover(DiffCorrType.RTCMv3, ChannelConfiguration.HeadingDF, "COM2", 15, true, false, false, false, false, false);
@@ -66,6 +67,7 @@ namespace Mivatix.Gps.Tests
                         polaRx.ChangeOperationMode(PositionFixMode.FIXMODE_SBAS);
                         polaRx.ElevationMask = 12;
                         polaRx.Reset(ResetType.Soft);
+                        polaRx.SetupNtripConnection("COM2", DiffCorrType.RTCMv3, "COM3", 5);
                     }));
                 Assert.True(polaRx.IsMultiAntenna);
 
@@ -76,7 +78,8 @@ namespace Mivatix.Gps.Tests
                     "ssu,GPS+SBAS+GLONASS", "snrc,auto", "sdca,1800,15", "sdcu,,3600", "sdio,COM2,RTCMv3", "scs,COM2,baud19200",
                     "eccf,Current,Boot",
                     "sdio,COM1,none,NMEA", "sno,Stream1,COM1,GGA+VTG,msec500", "scs,COM1,baud38400", "snp,2",
-                    "sst,+SBAS", "spm,Rover,StandAlone+DGPS+SBAS", "sem,PVT,12", "ernf,PVT+AmbRTK" },
+                    "sst,+SBAS", "spm,Rover,StandAlone+DGPS+SBAS", "sem,PVT,12", "ernf,PVT+AmbRTK",
+                    "sdio,COM2,RTCMv3", "sdio,COM2,,NMEA", "sno,Stream2,COM2,GGA,sec1", "scs,COM2,baud19200" },
                     Configure(device, asteRx, "esoc,USB1,ChannelStatus+ReceiverStatus", () =>
                     {
                         asteRx.SetupAsRover(DiffCorrType.RTCM3, ChannelConfiguration.HeadingDF, "COM2", 15, false, true, true, false, false, false);
@@ -84,6 +87,7 @@ namespace Mivatix.Gps.Tests
                         asteRx.ChangeOperationMode(PositionFixMode.SBAS);
                         asteRx.ElevationMask = 12;
                         asteRx.Reset(ResetType.RTK);
+                        asteRx.SetupNtripConnection("COM2", DiffCorrType.RTCM3, "COM2", 1);
                     }));
 
                 LegacyE legacyE = new LegacyE(null);
