@@ -36,6 +36,27 @@ namespace Mivatix.Gps.Tests
                 .Put(16, (byte)10).Put(18, (byte)0).Put(28, 1.0);
         }
 
+        /// <summary>
+        /// XDOP, the same layout in SBF v1 and v2: PDOP 1.8, HDOP 0.9, VDOP 1.5 scaled by 100.
+        /// </summary>
+        private static Frame Xdop()
+        {
+            return new Frame(32).Put(8, Tow).Put(16, (short)180).Put(20, (short)90).Put(22, (short)150);
+        }
+
+        /// <summary>
+        /// Checks a decoded fix of the receiver tests.
+        /// </summary>
+        internal static void AssertFix(PVT main, double lat, double lon, double alt, SolutionType mode, int nrSv)
+        {
+            Assert.Equal(lat, main.geoPos.lat);
+            Assert.Equal(lon, main.geoPos.lon);
+            Assert.Equal(alt, main.geoPos.alt);
+            Assert.Equal(mode, main.Mode);
+            Assert.True(main.PositionFix);
+            Assert.Equal(nrSv, main.NrSV);
+        }
+
         private static Frame ReceiverTime()
         {
             return new Frame(24).Put(8, Tow).Put(12, (short)2400).Put(14, (byte)26).Put(15, (byte)12).Put(16, (byte)14)
@@ -61,7 +82,7 @@ namespace Mivatix.Gps.Tests
                 device.Write(Frame.Join(
                     new Frame(80).Put(8, Tow).Put(12, (short)2400).Put(14, (byte)11).Put(16, (byte)4)
                         .Put(20, Lat).Put(28, Lon).Put(36, 100.0).Put(48, 2f).Put(68, 47.5f).SbfWithoutCrc(5904),
-                    new Frame(32).Put(8, Tow).Put(16, (short)180).Put(20, (short)90).Put(22, (short)150).SbfWithoutCrc(5909),
+                    Xdop().SbfWithoutCrc(5909),
                     ReceiverTime().SbfWithoutCrc(5914),
                     new Frame(24).Put(8, Tow).Put(14, (byte)37).SbfWithoutCrc(5913),
                     tracking,
@@ -71,12 +92,7 @@ namespace Mivatix.Gps.Tests
                 Device.Wait(() => receiver.Main.TOW == Tow && receiver.Base.BaseID == 321, 5000, "the SBF blocks", receiver.Update);
 
                 PVT main = receiver.Main;
-                Assert.Equal(Lat, main.geoPos.lat);
-                Assert.Equal(Lon, main.geoPos.lon);
-                Assert.Equal(52.5, main.geoPos.alt);
-                Assert.Equal(SolutionType.FloatRTK, main.Mode);
-                Assert.True(main.PositionFix);
-                Assert.Equal(11, main.NrSV);
+                AssertFix(main, Lat, Lon, 52.5, SolutionType.FloatRTK, 11);
                 Assert.Equal(2f, main.geoVel.Ve);
                 Assert.Equal(new[] { "Main:4", "fix:True", "Aux1:4" }, events);
 
@@ -122,7 +138,7 @@ namespace Mivatix.Gps.Tests
 
                 device.Write(Frame.Join(
                     PvtGeodetic(Tow, Lat),
-                    new Frame(32).Put(8, Tow).Put(16, (short)180).Put(20, (short)90).Put(22, (short)150).Sbf(4001),
+                    Xdop().Sbf(4001),
                     ReceiverTime().Sbf(5914),
                     new Frame(32).Put(8, Tow).Put(14, (byte)42).Sbf(4014),
                     channels.Sbf(4013),
@@ -132,13 +148,7 @@ namespace Mivatix.Gps.Tests
                     AuxAntPositions().Sbf(5942)));
                 Device.Wait(() => receiver.Main.TOW == Tow && receiver.LBAS.TOW == Tow, 5000, "the SBF blocks", receiver.Update);
 
-                PVT main = receiver.Main;
-                Assert.Equal(Lat, main.geoPos.lat);
-                Assert.Equal(Lon, main.geoPos.lon);
-                Assert.Equal(52.5, main.geoPos.alt);
-                Assert.Equal(SolutionType.RTK, main.Mode);
-                Assert.True(main.PositionFix);
-                Assert.Equal(14, main.NrSV);
+                AssertFix(receiver.Main, Lat, Lon, 52.5, SolutionType.RTK, 14);
                 PVT aux = receiver.Aux1;
                 Assert.Equal(1.0 / 6.37e6, aux.geoPos.lat - Lat, 8);
                 Assert.Equal(SolutionType.RTK, aux.Mode);

@@ -40,12 +40,7 @@ namespace Mivatix.Gps.Tests
                 }
 
                 PVT main = receiver.Main;
-                Assert.Equal(Lat, main.geoPos.lat);
-                Assert.Equal(Lon, main.geoPos.lon);
-                Assert.Equal(100.0, main.geoPos.alt);
-                Assert.Equal(SolutionType.Fixed, main.Mode);
-                Assert.True(main.PositionFix);
-                Assert.Equal(15, main.NrSV);
+                SeptentrioTests.AssertFix(main, Lat, Lon, 100.0, SolutionType.Fixed, 15);
                 Assert.Equal(3f, main.geoVel.Ve);
                 Assert.Equal(3f, main.geoVel.Vn);
                 Assert.True(receiver.Speed > 0);
