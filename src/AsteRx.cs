@@ -1607,9 +1607,8 @@ namespace Mivatix.Gps
                         var info = SubBlocks1[i].SubBlocks2[j].Antenna == 0 ? Main : Aux;
                         SatInfo sat = new SatInfo();
                         sat.PRN = SubBlocks1[i].SVID;
-                        // Only the low byte of Azimuth_RiseSet is kept, so the full azimuth range
-                        // is cut to 0..255.
-                        sat.Azimuth = SubBlocks1[i].Azimuth_RiseSet & 0xFF;
+                        // The azimuth is in bits 0 to 8 of Azimuth_RiseSet (0..359 degrees).
+                        sat.Azimuth = SubBlocks1[i].Azimuth_RiseSet & 0x1FF;
                         sat.Elevation = SubBlocks1[i].Elevation;
                         // The system is chosen by SVID range. An SVID outside these ranges is
                         // still added, with default system and flags. Galileo satellites are

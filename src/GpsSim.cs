@@ -225,8 +225,9 @@ namespace Mivatix.Gps
             {
                 simMainPvt.geoPos = goalCoord;
 
-                //request another COORD rule
-                while (readSimulatorRule() != RuleType.COORD)
+                //request another COORD rule; at EOF the reload has already set the first leg
+                RuleType type;
+                while ((type = readSimulatorRule()) != RuleType.COORD && type != RuleType.EOF)
                     ;
                 updateSimulator();
             }
@@ -238,6 +239,11 @@ namespace Mivatix.Gps
                 simMainPvt.TOW += 100; //Position will update in 10 Hz
                 simMainPvt.geoPos.lat += dLat;
                 simMainPvt.geoPos.lon += dLon;
+
+                //velocity in m/s over the 100 ms step (R is in km)
+                simMainPvt.geoVel.Vn = (float)(dLat * R * 1000 * 10);
+                simMainPvt.geoVel.Ve = (float)(dLon * R * 1000 * 10 * Math.Cos(simMainPvt.geoPos.lat));
+                SpeedAndHeading_Main.Update(simMainPvt.geoVel, simMainPvt.Mode);
             }
         }
 
@@ -563,7 +569,7 @@ namespace Mivatix.Gps
         }
 
         /// <summary>
-        /// Returns the current speed in km/h
+        /// Returns the current speed in m/s
         /// </summary>
         public override float Speed
         {

@@ -24,10 +24,10 @@ namespace Mivatix.Gps
         {
             get
             {
-                // Counts weeks and milliseconds from 1980-01-01 with no leap-second offset; -1 in
-                // either field returns the epoch itself. E.g. WNc 1, TOW 1000 gives 1980-01-08
+                // Counts GPS weeks and milliseconds from 1980-01-06 with no leap-second offset; -1
+                // in either field returns the epoch itself. E.g. WNc 1, TOW 1000 gives 1980-01-13
                 // 00:00:01.
-                var epoch = new DateTime(1980, 1, 1);
+                var epoch = new DateTime(1980, 1, 6);
                 if (WNc != -1 && TOW != -1)
                     return epoch.AddSeconds(WNc*86400.0*7.0 + TOW/1000.0);
                 else

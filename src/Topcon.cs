@@ -342,12 +342,12 @@ namespace Mivatix.Gps
                 }
                 else
                 {
-                    // When the position has not changed, BaseECEF is left at its default. The
-                    // baseline check below then skips the distance calculation.
+                    // When the position has not changed, the stored ECEF and LLA are reused.
+                    result.BaseECEF = storedBaseECEF;
                     result.BaseLLA = storedBaseLLA;
                 }
 
-                // The baseline is computed only when a new base position came in on this call.
+                // The baseline is computed whenever a base position is known.
                 if (!result.BaseECEF.Equals(new positionXYZ()))
                     result.BaseLine = (float)calcDistance(Main.geoPos, result.BaseLLA);
 

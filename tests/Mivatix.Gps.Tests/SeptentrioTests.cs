@@ -133,7 +133,7 @@ namespace Mivatix.Gps.Tests
                 byte[] svid = { 5, 40, 125 };
                 short[] pvt = { 2, 2, 0 };
                 for (int i = 0; i < 3; i++)
-                    channels.Put(20 + 20 * i, svid[i]).Put(29 + 20 * i, (byte)1).Put(34 + 20 * i, (short)3).Put(36 + 20 * i, pvt[i]);
+                    channels.Put(20 + 20 * i, svid[i]).Put(24 + 20 * i, (short)(100 * i + 100)).Put(29 + 20 * i, (byte)1).Put(34 + 20 * i, (short)3).Put(36 + 20 * i, pvt[i]);
                 byte[] pac = Frame.Ascii("xABC123");
 
                 device.Write(Frame.Join(
@@ -159,6 +159,7 @@ namespace Mivatix.Gps.Tests
                 SatUsage sats = receiver.Sats_Main;
                 Assert.Equal(new[] { 1, 1, 1, 1, 1, 0 }, new int[] { sats.gpsAvail, sats.gpsUsed, sats.gloAvail, sats.gloUsed, sats.sbasAvail, sats.sbasUsed });
                 Assert.Equal(new[] { SatelliteSystem.GPS, SatelliteSystem.GLO, SatelliteSystem.SBAS }, sats.Info.ConvertAll(s => s.System));
+                Assert.Equal(new[] { 100, 200, 300 }, sats.Info.ConvertAll(s => s.Azimuth));
                 BaseInfo baseInfo = receiver.Base;
                 Assert.Equal(321, baseInfo.BaseID);
                 Assert.Equal(DiffCorrType.RTCM3, baseInfo.DiffCorrType);

@@ -57,26 +57,39 @@ namespace Mivatix.Gps.Tests
         }
 
         [Fact]
-        public void GpsSimMovesTowardTheNextCoordAndReportsItsBase()
+        public void GpsSimDrivesItsRouteRestartsAtTheEndAndReportsItsBase()
         {
             string file = Path.Combine(Device.LogFolder(), "sim.txt");
-            File.WriteAllText(file, "BASE;7;4.0;50.009;90\nSPEED;20\nCOORD;4.0;50.0;100\nCOORD;4.001;50.0;100\n");
+            File.WriteAllText(file, "BASE;7;4.0;50.009;90\nSPEED;20\nCOORD;4.0;50.0;100\nCOORD;4.0002;50.0;100\n");
             GpsSim sim = new GpsSim(file);
+            int resets = 0;
+            sim.SimulatorReset += (sender, e) => resets++;
             PVT start = sim.Main;
             Assert.Equal(4.0 * DEG, start.geoPos.lon, 9);
             Assert.Equal(50.0 * DEG, start.geoPos.lat, 9);
+            // GPS week 1522 starts on 2009-03-08.
+            Assert.Equal(new DateTime(2009, 3, 9, 13, 17, 20).AddMilliseconds(start.TOW - 134240000), start.UTC);
 
             // 20 km/h is 5.6 m in a second.
             Device.Wait(() => Distance(start.geoPos, sim.Main.geoPos) > 3.0, 1500, "the simulator to move");
             PVT moved = sim.Main;
-            Assert.InRange(moved.geoPos.lon, 4.0 * DEG, 4.001 * DEG);
+            Assert.InRange(moved.geoPos.lon, 4.0 * DEG, 4.0002 * DEG);
             Assert.Equal(50.0 * DEG, moved.geoPos.lat, 9);
             Assert.True(moved.TOW > start.TOW);
+            Device.Wait(() => sim.Speed > 5.5f, 2000, "the speed");
+            Assert.InRange(sim.Speed, 5.5f, 5.8f);
+            Assert.Equal(Math.PI / 2, sim.Heading_Main, 3);
 
             BaseInfo baseInfo = sim.Base;
             Assert.Equal(7, baseInfo.BaseID);
             Assert.Equal(50.009 * DEG, baseInfo.BaseLLA.lat, 9);
             Assert.InRange(baseInfo.BaseLine, 995f, 1010f);
+
+            // The 14 m leg ends after 2.6 s; the route then starts over at the first COORD toward the second.
+            Device.Wait(() => resets > 0, 5000, "the end of the route");
+            Device.Wait(() => Distance(start.geoPos, sim.Main.geoPos) > 3.0, 1500, "the simulator to move again");
+            Assert.InRange(sim.Main.geoPos.lon, 4.0 * DEG, 4.0002 * DEG);
+            Assert.Equal(1, resets);
         }
 
         [Fact]

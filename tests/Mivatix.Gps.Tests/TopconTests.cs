@@ -58,6 +58,10 @@ namespace Mivatix.Gps.Tests
                 Assert.Equal(2f, baseInfo.DiffCorrAge);
                 Assert.Equal(Lat + 1000.0 / 6371000, baseInfo.BaseLLA.lat, 6);
                 Assert.InRange(baseInfo.BaseLine, 990f, 1010f);
+                // A second read of the unchanged base keeps its ECEF and baseline.
+                BaseInfo again = receiver.Base;
+                Assert.Equal(baseEcef, new[] { again.BaseECEF.x, again.BaseECEF.y, again.BaseECEF.z });
+                Assert.Equal(baseInfo.BaseLine, again.BaseLine);
                 receiver.Dispose();
             }
         }
