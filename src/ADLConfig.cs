@@ -71,6 +71,11 @@ namespace Mivatix.Gps
         /// next read completes it.
         /// </summary>
         private Byte[] RxBuffer = new Byte[0];
+        /// <summary>
+        /// Set by msgBase when the frame at index has not fully arrived, so Parse keeps it from its
+        /// SOH for the next read.
+        /// </summary>
+        private bool isFrameIncomplete = false;
 
         // Fields
         private SerialPort serialConn;
@@ -109,8 +114,7 @@ namespace Mivatix.Gps
 
         /// <summary>
         /// form is used as the timer's SynchronizingObject, so Elapsed, and every event raised from
-        /// it, runs on the form's thread. Serial replies are parsed on the serial port's own
-        /// thread.
+        /// it, runs on the form's thread. Serial replies are handed to the same thread.
         /// </summary>
         public ADLConfig(ISynchronizeInvoke form)
         {           
@@ -138,8 +142,6 @@ namespace Mivatix.Gps
 
         public void Connect(string port, int baudrate)
         {
-            isCommandModeEnabled = false;
-
             // Create a new SerialPort object with default settings
             if (serialConn == null)
             {
@@ -152,6 +154,7 @@ namespace Mivatix.Gps
                 // BaudRate changes while open. Disconnect also tries to leave command mode.
                 Disconnect();
             }
+            isCommandModeEnabled = false;
 
             serialConn.PortName = port;
             serialConn.BaudRate = baudrate;
@@ -342,6 +345,7 @@ namespace Mivatix.Gps
                 // Set before sending so the timer's programming branch runs from its next tick,
                 // even if the reply is late.
                 isProgramming = true;
+                cntProgramming = 0;
 
                 Byte[] message = {0x01, 0x1E, 0xE1};
                 Request(message);
@@ -409,9 +413,8 @@ namespace Mivatix.Gps
                 if (cntProgramming == 0 && StatusMessageReceived != null) StatusMessageReceived("Programming...");
 
                 waitTime = 25; // waitTime * 200 ms between each request
-                // The counter must exceed 25, so it ends on the 27th tick, about 5.4 s. It is
-                // reset to 0 here, so the next Program starts fresh and reports "Programming..."
-                // again.
+                // The counter must exceed 25, so it ends on the 27th tick, about 5.4 s. Program
+                // resets it to 0, so the next Program reports "Programming..." again.
                 if (cntProgramming > waitTime)
                 {
                     cntProgramming = 0;
@@ -453,11 +456,18 @@ namespace Mivatix.Gps
         #region EventHandlers
 
         /// <summary>
-        /// Runs on the serial port's worker thread. Parse, the handlers and every event they raise,
-        /// including DataReceived, run on that thread.
+        /// Runs on the form's thread when one is bound, else on the serial port's worker thread.
+        /// Parse, the handlers and every event they raise, including DataReceived, run on that thread.
         /// </summary>
         private void serialConn_DataReceived(object sender, EventArgs e)
         {
+            ISynchronizeInvoke form = requestTimer.SynchronizingObject;
+            if (form != null && form.InvokeRequired)
+            {
+                form.BeginInvoke(new EventHandler(serialConn_DataReceived), new object[] { sender, e });
+                return;
+            }
+
             // Wait for transmission to complete before reading.
             // Important note! The SerialPortAdapter C# class implements the read timeout functionality in an
             // unexpected manner where the thread is halted until the receive timout occurs. Therefor the Read
@@ -509,8 +519,9 @@ namespace Mivatix.Gps
             if (RxBuffer.Length < 3) return;
 
             // RxBuffer.Length >= 3 here, so reading index + 1 on the first pass stays in range.
-            // Later passes keep index < Length - 4.
+            // Later passes keep index <= Length - 4.
             int index = 0;
+            isFrameIncomplete = false;
 
 
             do
@@ -518,6 +529,7 @@ namespace Mivatix.Gps
                 if (RxBuffer[index] == SOH) // Start of message
                 {
                     Byte type = RxBuffer[index + 1];  // Message ID
+                    ADLMessageCounter counted = MsgCounter;
 
                     switch (type)
                     {
@@ -618,16 +630,18 @@ namespace Mivatix.Gps
                             unknownMessageID = type;
                             break;
                     }
+                    // A frame that has not fully arrived is counted once it is complete.
+                    if (isFrameIncomplete) MsgCounter = counted;
                 }
                 // Together with msgBase's "index += length - 1", this lands on the byte just after
                 // a complete frame.
                 ++index;
-            } while (index < RxBuffer.Length - 4); //Parse until there is 4 bytes left 
+            } while (index <= RxBuffer.Length - 4 && !isFrameIncomplete); //Parse while a 4-byte reply fits
 
             // The rest of the buffer must be saved if it contains parts of a response
             int rLength = RxBuffer.Length - index;
-            // Keeps at least 4 bytes (3 when the buffer held exactly 3), enough for the start of a
-            // short reply. If a handler moved index to the end, the tail is empty.
+            // Keeps the last 3 bytes, or an incomplete frame from its SOH, enough for the start of
+            // a reply. If a handler moved index to the end, the tail is empty.
             var rData = new Byte[rLength];
             Array.Copy(RxBuffer, index, rData, 0, rLength);
 
@@ -1242,8 +1256,13 @@ namespace Mivatix.Gps
             // 1 byte message ID + 1 byte message Type + x bytes response + 1 byte check sum
             int m_Length = 3 + StatusBytes;
 
-            // Return if message length exceeds buffer length
-            if (index + m_Length > RxBuffer.Length) return null;
+            // Return if message length exceeds buffer length; Parse's ++index lands back on the SOH
+            if (index + m_Length > RxBuffer.Length)
+            {
+                isFrameIncomplete = true;
+                --index;
+                return null;
+            }
 
             var msg = new Byte[m_Length];
 
@@ -1264,13 +1283,13 @@ namespace Mivatix.Gps
             }
             else
             {
-                // Event
-                if (CheckSumError != null) CheckSumError();
-
                 // Save ID of message causing check sum error
                 checkSumErrorID = msg[1];
                 // Public counter that is never reset here. Callers can compare it between reads.
                 ++cntCheckSumError;
+
+                // Event
+                if (CheckSumError != null) CheckSumError();
 
                 // Message was discarded
                 result = null;
@@ -1861,6 +1880,7 @@ namespace Mivatix.Gps
 
                     // Send the binary data in a byte array
                     isChangingProtocol = true;
+                    cntChangingProtocol = 0;
                     Request(msg);
                 }
             }

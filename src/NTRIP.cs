@@ -374,8 +374,10 @@ namespace Mivatix.Gps
         public void Dispose()
         {
             if (IsConnected) Disconnect();
+            if (myNtripConnection != null) myNtripConnection.Close();
 
             ntripTimer.Dispose();
+            bpsTimer.Dispose();
             myNtripPort.Dispose();
 
             if (logDiagnostics)
@@ -469,9 +471,8 @@ namespace Mivatix.Gps
                     // No, assume it's a domain name
                     var result = Dns.GetHostEntry(settings.Address);
                     var addresses = result.AddressList;
-                    // Takes the first resolved address even if it is IPv6, though the socket below
-                    // is IPv4 only.
-                    socketIpAddress = addresses[0];
+                    // Takes the first IPv4 address, because the socket below is IPv4 only.
+                    socketIpAddress = Array.Find(addresses, a => a.AddressFamily == AddressFamily.InterNetwork);
                 }
 
             }
@@ -482,14 +483,14 @@ namespace Mivatix.Gps
                 socketPort = settings.Port;
             }
 
-            // A new socket on every call, because a closed socket cannot be reused for
-            // BeginConnect.
-            myNtripConnection = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-
             if (socketIpAddress != null)
             {
                 if (!myConnectWorker.IsBusy)
                 {
+                    // A new socket on every connect, because a closed socket cannot be reused for
+                    // BeginConnect; the previous one is closed first.
+                    if (myNtripConnection != null) myNtripConnection.Close();
+                    myNtripConnection = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     this.userAgent = useragent;
                     ntripSettings = settings;
                     WriteLogMessage(string.Empty);
@@ -525,6 +526,7 @@ namespace Mivatix.Gps
                 ntripTimer.Stop();
                 WriteLogMessage("Stop NTRIP timer");
             }
+            bpsTimer.Stop();
 
             if (myNtripPort != null && myNtripPort.IsOpen)
             {
@@ -532,9 +534,10 @@ namespace Mivatix.Gps
                 WriteLogMessage("Close NTRIP port");
             }
 
-            if (myNtripConnection != null && myNtripConnection.Connected)
+            if (myNtripConnection != null)
             {
-                myNtripConnection.Shutdown(SocketShutdown.Both);
+                // A socket the caster has dropped no longer reports Connected, but is closed too.
+                if (myNtripConnection.Connected) myNtripConnection.Shutdown(SocketShutdown.Both);
                 myNtripConnection.Close();
                 WriteLogMessage("Close NTRIP socket connection");
             }

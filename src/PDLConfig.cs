@@ -118,6 +118,12 @@ namespace Mivatix.Gps {
         /// Buffer for the received bytes
         /// </summary>  
         byte[] RxBuffer;
+
+        /// <summary>
+        /// Set by msgBase when the frame at index has not fully arrived, so Parse keeps it from its
+        /// SOH for the next read
+        /// </summary>
+        bool isFrameIncomplete;
     
         /// <summary>
         /// Handle for the serial communications
@@ -176,9 +182,6 @@ namespace Mivatix.Gps {
         /// <param name="port">Name of the COM port  e.g. "COM8".</param>
         /// <param name="baudrate">The baudrate </param>
         public void Connect(string port, int baudrate) {
-            // The flag is cleared before reconnecting, because a reopened port begins outside
-            // command mode.
-            isCommandModeEnabled = false;
             if (serialConn == null) {
                 serialConn = new SerialPort();
                 serialConn.DataReceived += serialConn_DataReceived;
@@ -188,6 +191,9 @@ namespace Mivatix.Gps {
                 // first, since PortName and BaudRate cannot be changed on an open port.
                 Disconnect();
             }
+            // The flag is cleared after Disconnect has left command mode, because a reopened port
+            // begins outside command mode.
+            isCommandModeEnabled = false;
 
             serialConn.PortName = port;
             serialConn.BaudRate = baudrate;
@@ -360,6 +366,7 @@ namespace Mivatix.Gps {
                 // isProgramming is set before the frame is sent so the next timer tick starts the
                 // programming countdown instead of polling RSSI.
                 isProgramming = true;
+                cntProgramming = 0;
                 byte[] msg = new byte[] { SOH, 0x1E, 0xE1 };
                 Request(msg);
                 // The timer is needed to time out the programming state, so it is turned on here
@@ -453,10 +460,16 @@ namespace Mivatix.Gps {
         /// <param name="sender">Source of the event.</param>
         /// <param name="e">Event data.</param>
         void serialConn_DataReceived(object sender, EventArgs e) {
+            // Replies are read, parsed and reported on the bound form's thread, like the timer's events.
+            ISynchronizeInvoke form = requestTimer.SynchronizingObject;
+            if (form != null && form.InvokeRequired) {
+                form.BeginInvoke(new EventHandler(serialConn_DataReceived), new object[] { sender, e });
+                return;
+            }
 
             // Waits so that a whole reply has usually arrived before BytesToRead is sampled, which
-            // makes it less likely a frame is split across two events. This blocks the serial
-            // port's event thread.
+            // makes it less likely a frame is split across two events. This blocks the thread
+            // that runs the handler.
             System.Threading.Thread.Sleep(50);  //Give serial time to fill the buffer
 
             if (serialConn == null) {
@@ -503,6 +516,7 @@ namespace Mivatix.Gps {
         // last byte of its frame and the i++ below steps past it.
         int i = 0;
         byte msgID;
+        isFrameIncomplete = false;
         do {
             // Bytes that are not SOH are skipped one at a time, so stray data between frames is
             // dropped rather than stalling the parser.
@@ -510,6 +524,7 @@ namespace Mivatix.Gps {
                 // Reading i + 1 relies on the loop bound keeping i at least a few bytes short of
                 // the buffer end.
                 msgID = RxBuffer[i + 1];
+                PDLMessageCounter counted = MsgCounter;
                 switch (msgID) {
                     case 0x81:
                         msgSetBaud(ref i);
@@ -590,12 +605,14 @@ namespace Mivatix.Gps {
                         unknownMessageID = msgID;
                         break;
                 }
+                // A frame that has not fully arrived is counted once it is complete.
+                if (isFrameIncomplete) MsgCounter = counted;
             }
             i++;
 
-        } while (i < RxBuffer.Length - 4);    // One char left
+        } while (i <= RxBuffer.Length - 4 && !isFrameIncomplete);    // While a 4-byte reply fits
 
-        //Remove parsed messages from the buffer (limit length by 1 to keep blocking OFF)
+        //Remove parsed messages from the buffer, keeping the last 3 bytes or an incomplete frame
         int newSize = RxBuffer.Length - i;
         byte[] shorter = new byte[newSize];
         Array.Copy(RxBuffer, i, shorter, 0, newSize);
@@ -1082,9 +1099,14 @@ namespace Mivatix.Gps {
         // Every reply is SOH, ID, StatusBytes payload bytes and a checksum, so a 1-byte status
         // reply is 4 bytes long and RSSI is 5.
         int msgLength = 3 + StatusBytes;    //Total message length
+        // A frame not yet complete is left for the next read; Parse's i++ lands back on the SOH.
+        if (index + msgLength > RxBuffer.Length) {
+            isFrameIncomplete = true;
+            index--;
+            return null;
+        }
         byte[] message = new byte[msgLength];
-        // Copies the whole frame out of RxBuffer starting at the SOH; this assumes the frame is
-        // fully in the buffer.
+        // Copies the whole frame out of RxBuffer starting at the SOH.
         for (int i = 0; i < msgLength; i++) {
             message[i] = RxBuffer[index + i];
         }
@@ -1099,11 +1121,11 @@ namespace Mivatix.Gps {
             }
         }
         else {
-            // The event fires before checkSumErrorID and the counter are updated, so a handler
-            // reading them sees the previous error's values.
-            if (CheckSumError != null) CheckSumError();
+            // The event fires after checkSumErrorID and the counter are updated, so a handler
+            // reading them sees this error's values.
             checkSumErrorID = message[1];
             cntCheckSumError++;
+            if (CheckSumError != null) CheckSumError();
             payload = null;
         }
         // Leaves index on the frame's last byte because Parse adds one more after the handler
@@ -1562,6 +1584,7 @@ namespace Mivatix.Gps {
                     // The flag is set before sending so the timer waits and then re-enters command
                     // mode. No read-back is sent because Request would drop frames until then.
                     isChangingProtocol = true;
+                    cntChangingProtocol = 0;
                     Request(m);
                 }
             }

@@ -119,10 +119,9 @@ namespace Mivatix.Gps
             Array.Copy(data, 0, newArray, rxBuffer.Length, data.Length);
             rxBuffer = newArray;
 
-            // The do-while reads three bytes at rxIdx before checking the bound, so a buffer
-            // shorter than three bytes makes it throw.
+            // Each pass reads three bytes at rxIdx, so the bound is checked before it.
             int rxIdx = 0;
-            do
+            while (rxIdx < rxBuffer.Length - 2)
             {
                 // Get the header information at next position (the first loop is only usefull when the answer is delayed compared to the request)
                 frameId = (SL_Identifier)((rxBuffer[rxIdx] & 0xffff) << 16 | (rxBuffer[rxIdx + 1] & 0xff) << 8 | rxBuffer[rxIdx + 2]);
@@ -158,6 +157,8 @@ namespace Mivatix.Gps
                                 lenMsg = 13;
                                 break;
                         }
+                        // A reply cut off at the buffer start has no whole text to decode.
+                        if (messageStart < 0) throw new IndexOutOfRangeException("Satel reply cut off at the buffer start");
 
                         // Follow rest of the data in two separate arrays: message and leftover buffer
                         Byte[] msg = new Byte[lenMsg];
@@ -169,9 +170,6 @@ namespace Mivatix.Gps
                         {
                             if (idx >= messageStart)
                             {
-                                // A negative messageStart, when the identifier arrives too close
-                                // to the buffer start, throws here; the catch then returns and
-                                // leaves rxBuffer intact.
                                 if ((idx >= messageStart) & (idx < messageStart + lenMsg))
                                     msg[idx - messageStart] = b;
                                 else
@@ -200,8 +198,8 @@ namespace Mivatix.Gps
                     }
                     catch (Exception ee)
                     {
+                        // The cut-off reply is skipped and the scan goes on past its identifier.
                         Console.WriteLine(ee.Message);
-                        return 0;
                     }
 
                 }
@@ -210,7 +208,6 @@ namespace Mivatix.Gps
                 cntUnknownId++;
                 ++rxIdx;
             }
-            while (rxIdx != (rxBuffer.Length - 2));
 
             // Prevent the buffer from becoming too large in memory
             if (rxBuffer.Length > 1000)

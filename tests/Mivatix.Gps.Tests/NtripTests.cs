@@ -95,7 +95,7 @@ namespace Mivatix.Gps.Tests
                     ntrip.ConnectionChanged += (s, e) => changes++;
                     NtripSettings.NtripConnectionDetails settings = new NtripSettings.NtripConnectionDetails
                     {
-                        Country = CountryCode.CC_Other, Name = NTRIP.CASTER_NAME_USER_DEEFINED, Address = "127.0.0.1",
+                        Country = CountryCode.CC_Other, Name = NTRIP.CASTER_NAME_USER_DEEFINED, Address = "localhost",
                         Port = port, Stream = "MNT", Username = "user", Password = ""
                     };
                     Assert.Throws<ArgumentException>(() => ntrip.Connect(settings, "Test"));

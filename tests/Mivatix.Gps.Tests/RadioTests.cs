@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace Mivatix.Gps.Tests
@@ -71,6 +72,13 @@ namespace Mivatix.Gps.Tests
                 Assert.Equal("SL&C=438.2000SL&F=438.2000", device.WaitFor("SL&F=438.2000"));
                 satel.Disconnect();
                 Assert.False(satel.IsOpen);
+
+                // A read shorter than an identifier, and a reply cut off at the buffer start, are
+                // skipped; the next whole reply is taken.
+                satel.Parse(new[] { (byte)'7' });
+                satel.Parse(System.Text.Encoding.ASCII.GetBytes("5dBm"));
+                satel.Parse(System.Text.Encoding.ASCII.GetBytes("-090dBm"));
+                Assert.Equal("-090dBm", satel.FieldStrength);
             }
         }
 
@@ -78,12 +86,13 @@ namespace Mivatix.Gps.Tests
         public void AdlConfigReadsAndWritesSettings()
         {
             using (Device device = new Device(Device.Radio))
+            using (FormThread form = new FormThread())
             {
-                ADLConfig adl = new ADLConfig(null);
+                ADLConfig adl = new ADLConfig(form);
                 adl.AutoRequestRSSI = false;
-                int settings = 0, checkSumErrors = 0;
+                int settings = 0, checkSumErrors = 0, settingsThread = 0;
                 bool commandMode = false;
-                adl.SettingsReceived += () => settings++;
+                adl.SettingsReceived += () => { settings++; settingsThread = Environment.CurrentManagedThreadId; };
                 adl.CheckSumError += () => checkSumErrors++;
                 adl.CommandModeChanged += on => commandMode = on;
                 adl.Connect(Device.Program(Device.Radio), 19200);
@@ -103,6 +112,9 @@ namespace Mivatix.Gps.Tests
                     Frame.Modem(0xBC, 0x00, 0x1A, 0x8D, 0xE5, 0x60) };
                 for (int i = 0; i < replies.Length; i++)
                     Reply(device, replies[i], () => settings == i + 1);
+                Assert.Equal(form.ThreadId, settingsThread);
+                // Replies read together are all taken.
+                Reply(device, Frame.Join(replies[1], replies[2]), () => settings == replies.Length + 2);
 
                 Assert.Equal(38400, adl.Baudrate);
                 Assert.Equal(5, adl.Channel);
@@ -118,6 +130,13 @@ namespace Mivatix.Gps.Tests
                 Assert.Equal(0x1A8DE560, adl.Frequency);
                 Assert.Equal(1, adl.MsgCounter.getPar);
                 Assert.Equal(1, adl.MsgCounter.getFreq);
+
+                // A reply split across two reads is taken, and counted, once it is complete.
+                byte[] frequency = Frame.Modem(0xBC, 0x00, 0x1A, 0x8D, 0xF4, 0xA0);
+                device.Write(frequency.Take(5).ToArray());
+                Thread.Sleep(300);
+                Reply(device, frequency.Skip(5).ToArray(), () => adl.Frequency == 0x1A8DF4A0);
+                Assert.Equal(2, adl.MsgCounter.getFreq);
 
                 device.Clear();
                 adl.Channel = 7;
@@ -136,6 +155,11 @@ namespace Mivatix.Gps.Tests
                 device.WaitFor(Frame.Latin1(Requests(0x46)));
                 Reply(device, Frame.Modem(0xC6, 0xFF, 0x8C), () => adl.SignalStrength == -116);
 
+                // Connecting again leaves command mode with a warm reset first.
+                adl.Connect(Device.Program(Device.Radio), 19200);
+                Assert.False(commandMode);
+                device.WaitFor(Frame.Latin1(new byte[] { 0x01, 0x1D, 0x01, 0xE1 }));
+
                 adl.Disconnect();
                 Assert.False(adl.CommandMode);
                 adl.Dispose();
@@ -146,12 +170,13 @@ namespace Mivatix.Gps.Tests
         public void PdlConfigReadsAndWritesSettings()
         {
             using (Device device = new Device(Device.Radio))
+            using (FormThread form = new FormThread())
             {
-                PDLConfig pdl = new PDLConfig(null);
+                PDLConfig pdl = new PDLConfig(form);
                 pdl.AutoRequestRSSI = false;
-                int settings = 0, checkSumErrors = 0;
+                int settings = 0, checkSumErrors = 0, settingsThread = 0;
                 bool commandMode = false;
-                pdl.SettingsReceived += () => settings++;
+                pdl.SettingsReceived += () => { settings++; settingsThread = Environment.CurrentManagedThreadId; };
                 pdl.CheckSumError += () => checkSumErrors++;
                 pdl.CommandModeChanged += on => commandMode = on;
                 pdl.Connect(Device.Program(Device.Radio), 19200);
@@ -169,6 +194,9 @@ namespace Mivatix.Gps.Tests
                     Frame.Modem(0x86, 0x02), Frame.Modem(0x88, 0x05) };
                 for (int i = 0; i < replies.Length; i++)
                     Reply(device, replies[i], () => settings == i + 1);
+                Assert.Equal(form.ThreadId, settingsThread);
+                // Replies read together are all taken.
+                Reply(device, Frame.Join(replies[1], replies[2]), () => settings == replies.Length + 2);
 
                 Assert.Equal(9600, pdl.Baudrate);
                 Assert.Equal(12, pdl.Channel);
@@ -197,7 +225,16 @@ namespace Mivatix.Gps.Tests
                 device.Clear();
                 pdl.RequestRSSI();
                 device.WaitFor(Frame.Latin1(Requests(0x52)));
-                Reply(device, Frame.Modem(0xD2, 123, 0), () => pdl.SignalStrength == -118);
+                byte[] rssi = Frame.Modem(0xD2, 123, 0);
+                device.Write(rssi.Take(4).ToArray());
+                Thread.Sleep(300);
+                Reply(device, rssi.Skip(4).ToArray(), () => pdl.SignalStrength == -118);
+                Assert.Equal(1, pdl.MsgCounter.getRSSI);
+
+                // Connecting again leaves command mode with a warm reset first.
+                pdl.Connect(Device.Program(Device.Radio), 19200);
+                Assert.False(commandMode);
+                device.WaitFor(Frame.Latin1(new byte[] { 0x01, 0x1D, 0x01, 0xE1 }));
 
                 pdl.Disconnect();
                 Assert.False(pdl.CommandMode);
