@@ -18,8 +18,8 @@ namespace Mivatix.Gps
     public AgGPS262(string logPath)
       : base(logPath, false)
     {
-      // Starts in Combined mode, so Main reports a fix only for Dgps solutions until
-      // ChangeOperationMode switches to DifferentialGps.
+      // Starts in Combined mode, so Main reports a fix only for RTK solutions until
+      // ChangeOperationMode switches to DifferentialGps, where Dgps solutions count.
       this.FixMode = PositionFixMode.Combined;
     } 
 
@@ -116,8 +116,8 @@ namespace Mivatix.Gps
         DLE, 0x7a, 0x80, 0x00,	// Header
         0x00, 0x00, 0x00, 0x00,
         DLE, ETX };				// Footer
-      // Unlike EnableMessages there is no IsOpen check, so calling this on a closed port throws.
-      serialPort.Write(msg, 0, msg.Length);
+      // Like EnableMessages, nothing is written to a closed port.
+      if (serialPort.IsOpen) serialPort.Write(msg, 0, msg.Length);
     }
 
     #endregion Receiver API
@@ -132,13 +132,13 @@ namespace Mivatix.Gps
 
         if (this.FixMode == PositionFixMode.DifferentialGps)
         {
-          // In DifferentialGps mode only an RTK fix counts as a position fix; otherwise a DGPS
-          // solution does.
-          retVal.PositionFix = retVal.Mode == SolutionType.RtkFixAndProp;
+          // In DifferentialGps mode a DGPS solution counts as a position fix; otherwise only an
+          // RTK fix does.
+          retVal.PositionFix = retVal.Mode == SolutionType.Dgps;
         }
         else
         {
-          retVal.PositionFix = retVal.Mode == SolutionType.Dgps;
+          retVal.PositionFix = retVal.Mode == SolutionType.RtkFixAndProp;
         }
         return retVal;
       }

@@ -91,6 +91,9 @@ namespace Mivatix.Gps
       // identically.
       this.SpeedAndHeading_Main = new SpeedAndHeadingFromVelocity(0.1f, 0.85f);
       this.SpeedAndHeading_Aux1 = new SpeedAndHeadingFromVelocity(0.1f, 0.85f);
+
+      transmitTimer = new System.Timers.Timer(250);
+      transmitTimer.Elapsed += transmitTimer_Elapsed;
     }
 
     /// <summary>
@@ -98,8 +101,6 @@ namespace Mivatix.Gps
     /// </summary>
     protected GpsReceiver(string logPath, bool diagnosticLogging)
     {
-      // This constructor also creates the transmit timer; the parameterless one does not, so
-      // Connect and Disconnect on an instance built that way fail on the null timer.
       this.encoding = new ASCIIEncoding();
       this.commandStack = new List<string>();
       this.Baudrate = 115200;
@@ -254,13 +255,13 @@ namespace Mivatix.Gps
       // synchronously below.
       transmitTimer.Stop();
 
-      WriteDebugInfo("Disable message stream");
-      // Must run while the port is still open; closing it first would leave the receiver
-      // streaming.
-      this.DisableMessages();
-
       try
       {
+        WriteDebugInfo("Disable message stream");
+        // Must run while the port is still open; closing it first would leave the receiver
+        // streaming.
+        this.DisableMessages();
+
         WriteDebugInfo("Flush command stack");
         // Each remaining command blocks 250 ms, so Disconnect takes about a quarter second per
         // queued command.
@@ -317,9 +318,8 @@ namespace Mivatix.Gps
     /// </summary>
     public void Dispose()
     {
-      // Stops the raw log only when logging is off; while logging is active the trace is left
-      // running.
-      if (!this._isLogging && this.sbfLog != null)
+      // Stops the raw log, so its file is closed.
+      if (this.sbfLog != null)
       {
         this.sbfLog.Stop();
       }
@@ -345,7 +345,7 @@ namespace Mivatix.Gps
     /// <param name="command">command to put on command-stack</param>
     public void Send(string command)
     {
-      this.commandStack.Add(command);
+      lock (this.commandStack) this.commandStack.Add(command);
     }
 
     /// <summary>
@@ -366,8 +366,13 @@ namespace Mivatix.Gps
     /// </summary>
     private void flushCommandStack()
     {
-      string[] commands = this.commandStack.ToArray();
-      this.commandStack.Clear();
+      string[] commands;
+      // Waits for a command the timer is sending, so none is sent twice.
+      lock (this.commandStack)
+      {
+        commands = this.commandStack.ToArray();
+        this.commandStack.Clear();
+      }
       for (int i = 0; i < commands.Length; i++)
       {
         // The terminator order differs from the timer path, which appends Environment.NewLine.
@@ -397,14 +402,17 @@ namespace Mivatix.Gps
       transmitTimer.Enabled = false;
 
       // write the first command found on the stack and remove it when done...
-      if (commandStack.Count > 0)
+      lock (commandStack)
       {
-        string command = commandStack[0];
-        Write(encoding.GetBytes(command + Environment.NewLine));
-        totalBytesSent += command.Length;
-        WriteDebugInfo(command);
-        // Removed only after the write, so Count still includes a command while it is being sent.
-        commandStack.RemoveAt(0);
+        if (commandStack.Count > 0)
+        {
+          string command = commandStack[0];
+          Write(encoding.GetBytes(command + Environment.NewLine));
+          totalBytesSent += command.Length;
+          WriteDebugInfo(command);
+          // Removed only after the write, so Count still includes a command while it is being sent.
+          commandStack.RemoveAt(0);
+        }
       }
 
       transmitTimer.Enabled = true;
@@ -421,105 +429,110 @@ namespace Mivatix.Gps
       if (this.serialPort == null || !this.serialPort.IsOpen) return;
       // When connecting or disconnecting, ignore the value returned by the port, it could be weird
       if (this._isConnecting || this._isDisconnecting) return;
-      // Guards against re-entry; the flag is cleared only at the end, so an exception in Parse
-      // leaves it set until the next Connect.
+      // Guards against re-entry; the flag is cleared in the finally block, so an exception in
+      // Parse or an event handler does not stop later updates.
       if (this._isParsing) return; //Race-Condition: If receiver is updating with Toolbox-Processing throwing exception
 
       this._isParsing = true;
-
-      // start reading stream
-      int bytes = serialPort.BytesToRead;
-
-      //Compute rx and tx bytes per second
-      iterationCounter++;
-      totalBytesRead += bytes;
-
-      // Treats 20 calls as one second, so the rates are right only if Update is called every 50
-      // ms.
-      if (iterationCounter == 20)
+      try
       {
-        this.RxBytesPerSecond = totalBytesRead;
-        this.TxBytesPerSecond = totalBytesSent;
-        // Restarts the window with the current read so those bytes are not dropped from the next
-        // one.
-        this.totalBytesRead = bytes;
-        this.totalBytesSent = 0;
-        iterationCounter = 0;
-      }
+        // start reading stream
+        int bytes = serialPort.BytesToRead;
 
-      if (bytes > 0)
-      {
-        this.BytesReceived += bytes;
+        //Compute rx and tx bytes per second
+        iterationCounter++;
+        totalBytesRead += bytes;
 
-        // append the read bytes to the data in the internal Tick buffer
-        int l1 = rxBuffer.Length;
-        byte[] buffer = new byte[l1 + bytes];
-        try
+        // Treats 20 calls as one second, so the rates are right only if Update is called every 50
+        // ms.
+        if (iterationCounter == 20)
         {
-          Array.Copy(rxBuffer, buffer, l1);
-          // Reads exactly the reported count into the slot after the old data, for example 30 old
-          // bytes plus 12 new gives a 42-byte buffer.
-          serialPort.Read(buffer, l1, bytes);
-
-          // save the read bytes to the buffer
-          rxBuffer = buffer;
-        }
-        catch (Exception serialPortException)
-        {
-          this.WriteDebugInfo("Failed to read from serial port: " + serialPortException.Message);
+          this.RxBytesPerSecond = totalBytesRead;
+          this.TxBytesPerSecond = totalBytesSent;
+          // Restarts the window empty, since the current read is already in the finished one.
+          this.totalBytesRead = 0;
+          this.totalBytesSent = 0;
+          iterationCounter = 0;
         }
 
-        // log them (SBF only)
-        if (_isLogging)
+        if (bytes > 0)
         {
-          // Logs only the new slice, so bytes kept in rxBuffer across calls are not written twice.
-          this.sbfLog.Write(rxBuffer, l1, bytes);
-          this.TotalBytesLogged += bytes;
-        }
+          this.BytesReceived += bytes;
 
-        // Parse buffer
-        Parse();
-
-        // Events
-        if (Main.TOW != prevMainTOW)
-        {
-          if (Main.Mode != prevMainMode)
+          // append the read bytes to the data in the internal Tick buffer
+          int l1 = rxBuffer.Length;
+          byte[] buffer = new byte[l1 + bytes];
+          try
           {
-            prevMainMode = Main.Mode;
-            if (this.GpsModeChanged != null) GpsModeChanged(Main.Mode, AntennaType.Main);
+            Array.Copy(rxBuffer, buffer, l1);
+            // Reads up to the reported count into the slot after the old data, for example 30 old
+            // bytes plus 12 new gives a 42-byte buffer; a shorter read shortens the buffer.
+            bytes = serialPort.Read(buffer, l1, bytes);
+            Array.Resize(ref buffer, l1 + bytes);
+
+            // save the read bytes to the buffer
+            rxBuffer = buffer;
+          }
+          catch (Exception serialPortException)
+          {
+            this.WriteDebugInfo("Failed to read from serial port: " + serialPortException.Message);
           }
 
-          if (Main.PositionFix != prevPositionFix)
+          // log them (SBF only)
+          if (_isLogging)
           {
-            prevPositionFix = Main.PositionFix;
-            if (this.PositionFixChanged != null) PositionFixChanged(Main.PositionFix, null);
+            // Logs only the new slice, so bytes kept in rxBuffer across calls are not written twice.
+            this.sbfLog.Write(rxBuffer, l1, bytes);
+            this.TotalBytesLogged += bytes;
           }
 
-          // calculate speed and heading
-          this.SpeedAndHeading_Main.Update(Main.geoVel, Main.Mode);
+          // Parse buffer
+          Parse();
 
-          prevMainTOW = Main.TOW;
-        }
-
-        // Aux1 is read only for multi-antenna receivers; single-antenna types throw from Aux1.
-        if (this.IsMultiAntenna)
-        {
-          if (Aux1.TOW != prevAux1TOW)
+          // Events
+          if (Main.TOW != prevMainTOW)
           {
-            if (Aux1.Mode != prevAux1Mode)
+            if (Main.Mode != prevMainMode)
             {
-              prevAux1Mode = Aux1.Mode;
-              if (this.GpsModeChanged != null) GpsModeChanged(Aux1.Mode, AntennaType.Aux1);
+              prevMainMode = Main.Mode;
+              if (this.GpsModeChanged != null) GpsModeChanged(Main.Mode, AntennaType.Main);
+            }
+
+            if (Main.PositionFix != prevPositionFix)
+            {
+              prevPositionFix = Main.PositionFix;
+              if (this.PositionFixChanged != null) PositionFixChanged(Main.PositionFix, null);
             }
 
             // calculate speed and heading
-            this.SpeedAndHeading_Aux1.Update(Aux1.geoVel, Aux1.Mode);
+            this.SpeedAndHeading_Main.Update(Main.geoVel, Main.Mode);
 
-            prevAux1TOW = Aux1.TOW;
+            prevMainTOW = Main.TOW;
+          }
+
+          // Aux1 is read only for multi-antenna receivers; single-antenna types throw from Aux1.
+          if (this.IsMultiAntenna)
+          {
+            if (Aux1.TOW != prevAux1TOW)
+            {
+              if (Aux1.Mode != prevAux1Mode)
+              {
+                prevAux1Mode = Aux1.Mode;
+                if (this.GpsModeChanged != null) GpsModeChanged(Aux1.Mode, AntennaType.Aux1);
+              }
+
+              // calculate speed and heading
+              this.SpeedAndHeading_Aux1.Update(Aux1.geoVel, Aux1.Mode);
+
+              prevAux1TOW = Aux1.TOW;
+            }
           }
         }
       }
-      _isParsing = false;
+      finally
+      {
+        _isParsing = false;
+      }
     }
 
     private void onLogFileCreated(object sender, string message)
@@ -605,7 +618,8 @@ namespace Mivatix.Gps
       get { return _isLogging; }
       set
       {
-        this._isLogging = value;
+        // Without a storage path there is no trace, so logging stays off.
+        this._isLogging = value && storagePath != null;
         if (_isLogging && storagePath != null)
         {
           if (sbfLog == null)

@@ -99,7 +99,10 @@ namespace Mivatix.Gps
                     }
                     simCoordCount++;
                 }
-            } while (simCoordCount != 2);
+            } while (simCoordCount != 2 && simPtr < fileContents.Length);
+            // Fewer than two COORD rules leave the simulator without a route or a timer.
+            if (simCoordCount != 2)
+                return;
 
 
             updateSimulator();

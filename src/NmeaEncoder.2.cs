@@ -145,9 +145,9 @@ namespace Mivatix.Gps
         public string Encode()
         {
             string sentence = "";
-            // One sentence per four satellites plus one; with NrSV 8 this gives 3, the last
-            // holding only empty fields.
-            int fullCycles = 1 + NrSV / 4;
+            // One sentence per four satellites, rounded up, and one for no satellites; with NrSV 8
+            // this gives 2.
+            int fullCycles = Math.Max(1, (NrSV + 3) / 4);
             for (int iGSV = 0; iGSV < fullCycles; iGSV++)
             {
                 sentence += GenerateSentence(iGSV, fullCycles);

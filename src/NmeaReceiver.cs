@@ -58,10 +58,10 @@ namespace Mivatix.Gps
       }
 
       // Process everything apart from the trail
+      msBuffer.SetLength(rxBuffer.Length - trail.Length);
       string message = rxReader.ReadLine();
-      // Stops at the first empty line, so anything after a blank line in the buffer is dropped
-      // along with the rest.
-      while (!string.IsNullOrEmpty(message))
+      // An empty line counts as a fragment and the lines after it are still parsed.
+      while (message != null)
       {
         nmea.Parse(message);
         message = rxReader.ReadLine();

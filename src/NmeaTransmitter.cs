@@ -126,10 +126,11 @@ namespace Mivatix.Gps
             {
                 this.outputSelection -= (int)messageType;
 
-                // Removing the last message closes the port and stops the timer.
+                // Removing the last message closes the port and stops the timer; a tick still
+                // writing finishes first.
                 if (this.outputSelection == 0 && this.port.IsOpen)
                 {
-                    port.Close();
+                    lock (this.port) port.Close();
 
                     if (this.HasMultimediaTimer)
                         this.mmediaTimer.Stop();
@@ -195,12 +196,12 @@ namespace Mivatix.Gps
 
         private void threadTimer_Elapsed(object state)
         {
-            this.doTransmitTask();
+            lock (this.port) if (this.port.IsOpen) this.doTransmitTask();
         }
 
         private void mmediaTimer_Tick(object sender, EventArgs e)
         {
-            this.doTransmitTask();
+            lock (this.port) if (this.port.IsOpen) this.doTransmitTask();
         }
 
         private void doTransmitTask()

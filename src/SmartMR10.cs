@@ -1,5 +1,6 @@
 using System;
 using System.Drawing.Design;
+using System.Globalization;
 using System.IO.Ports;
 using System.Timers;
 
@@ -76,7 +77,7 @@ namespace Mivatix.Gps
         }
 
         /// <summary>
-        /// Same message bit flags as SmartAG; the interval is formatted with the current culture.
+        /// Same message bit flags as SmartAG; the interval is written with a decimal point.
         /// </summary>
         override public void SetupNMEAoutput(int Baudrate, float Interval, int Messages)
         {
@@ -87,16 +88,16 @@ namespace Mivatix.Gps
             }
             else
             {
-                if ((Messages & 1) == 1) commandStack.Add(string.Format("log com2 gpalm ontime {0:F1}", Interval));
-                if ((Messages & 2) == 2) commandStack.Add(string.Format("log com2 gpgga ontime {0:F1}", Interval));
-                if ((Messages & 4) == 4) commandStack.Add(string.Format("log com2 gpgll ontime {0:F1}", Interval));
-                if ((Messages & 16) == 16) commandStack.Add(string.Format("log com2 gpgrs ontime {0:F1}", Interval));
-                if ((Messages & 32) == 32) commandStack.Add(string.Format("log com2 gpgsa ontime {0:F1}", Interval));
-                if ((Messages & 64) == 64) commandStack.Add(string.Format("log com2 gpgsv ontime {0:F1}", Interval));
-                if ((Messages & 128) == 128) commandStack.Add(string.Format("log com2 gprmc ontime {0:F1}", Interval));
-                if ((Messages & 256) == 256) commandStack.Add(string.Format("log com2 gpvtg ontime {0:F1}", Interval));
-                if ((Messages & 512) == 512) commandStack.Add(string.Format("log com2 gpzda ontime {0:F1}", Interval));
-                if ((Messages & 2048) == 2048) commandStack.Add(string.Format("log com2 gpgst ontime {0:F1}", Interval));
+                if ((Messages & 1) == 1) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gpalm ontime {0:F1}", Interval));
+                if ((Messages & 2) == 2) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gpgga ontime {0:F1}", Interval));
+                if ((Messages & 4) == 4) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gpgll ontime {0:F1}", Interval));
+                if ((Messages & 16) == 16) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gpgrs ontime {0:F1}", Interval));
+                if ((Messages & 32) == 32) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gpgsa ontime {0:F1}", Interval));
+                if ((Messages & 64) == 64) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gpgsv ontime {0:F1}", Interval));
+                if ((Messages & 128) == 128) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gprmc ontime {0:F1}", Interval));
+                if ((Messages & 256) == 256) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gpvtg ontime {0:F1}", Interval));
+                if ((Messages & 512) == 512) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gpzda ontime {0:F1}", Interval));
+                if ((Messages & 2048) == 2048) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gpgst ontime {0:F1}", Interval));
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using Mivatix.Common;
 using Xunit;
@@ -106,6 +107,23 @@ namespace Mivatix.Gps.Tests
                         legacyE.ElevationMask = 12;
                         legacyE.Reset(ResetType.Hard);
                     }));
+
+                // The NMEA interval is written with a decimal point on a comma-decimal machine too.
+                CultureInfo culture = CultureInfo.CurrentCulture;
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                try
+                {
+                    SmartAG smartAG = new SmartAG(null, false);
+                    Assert.Equal(new[] { "com com2 38400 n 8 1 n off on", "log com2 gpgga ontime 0.5", "log com2 gpvtg ontime 0.5" },
+                        Configure(device, smartAG, "log gpgsv ontime 5", () => smartAG.SetupNMEAoutput(38400, 0.5f, (int)(NmeaMessageType.GGA | NmeaMessageType.VTG))));
+                    SmartMR10 smartMR10 = new SmartMR10(null, false);
+                    Assert.Equal(new[] { "com com2 38400 n 8 1 n off on", "log com2 gpgga ontime 0.5" },
+                        Configure(device, smartMR10, "log gpgsv ontime 5", () => smartMR10.SetupNMEAoutput(38400, 0.5f, (int)NmeaMessageType.GGA)));
+                }
+                finally
+                {
+                    CultureInfo.CurrentCulture = culture;
+                }
             }
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using Mivatix.Common;
 using Xunit;
 
@@ -52,7 +53,7 @@ namespace Mivatix.Gps.Tests
         {
             string folder = Device.LogFolder();
             var receivers = new[] {
-                Tuple.Create<NmeaReceiver, int, string, string>(new AgGPS262(folder), 2, "\x10\x7a\x80\x00\x00\x00\x00\x0d\x10\x03", "\x10\x7a\x80\x00\x00\x00\x00\x00\x10\x03"),
+                Tuple.Create<NmeaReceiver, int, string, string>(new AgGPS262(folder), 4, "\x10\x7a\x80\x00\x00\x00\x00\x0d\x10\x03", "\x10\x7a\x80\x00\x00\x00\x00\x00\x10\x03"),
                 Tuple.Create<NmeaReceiver, int, string, string>(new FmX(folder), 4, null, null),
                 Tuple.Create<NmeaReceiver, int, string, string>(new HiPerM(folder), 4, "em,/dev/ser/a,/msg/nmea/{GSA,GSV}:5.0\n", "dm,/dev/ser/a,/msg/nmea/{GSA,GSV}\n\r"),
                 Tuple.Create<NmeaReceiver, int, string, string>(new JohnDeere(folder), 4, null, null),
@@ -109,15 +110,43 @@ namespace Mivatix.Gps.Tests
                 SmartAG receiver = new SmartAG(Device.LogFolder(), false);
                 receiver.Port = Device.Program(Device.Gps);
                 receiver.Connect();
+                // A handler that throws once does not stop later updates.
+                bool thrown = false;
+                receiver.GpsModeChanged += (mode, antenna) => { if (!thrown) { thrown = true; throw new InvalidOperationException(); } };
 
                 // Quality 2 is DiffPos, a fix for this model; quality 4 is RTK, which it does not count.
                 device.Write(Epoch(2));
+                Device.Wait(() => thrown, 5000, "the handler", () => { try { receiver.Update(); } catch (InvalidOperationException) { } });
                 Device.Wait(() => receiver.Main.Mode == SolutionType.DiffPos, 5000, "DGPS", receiver.Update);
                 Assert.True(receiver.Main.PositionFix);
                 device.Write(Epoch(4));
                 Device.Wait(() => receiver.Main.Mode == SolutionType.RTK, 5000, "RTK", receiver.Update);
                 Assert.False(receiver.Main.PositionFix);
+
+                // A sentence whose line end comes in the next read is parsed once, when it is whole.
+                int count = receiver.GGACount;
+                Action pump = () => { for (int i = 0; i < 6; i++) { receiver.Update(); Thread.Sleep(50); } };
+                device.Write(Epoch(4).Split('\n')[0]);
+                pump();
+                device.Write("\n");
+                Device.Wait(() => receiver.GGACount > count, 5000, "the GGA", receiver.Update);
+                pump();
+                Assert.Equal(count + 1, receiver.GGACount);
                 receiver.Dispose();
+
+                // Without a storage path there is no raw log; closed, DisableMessages writes nothing;
+                // in DifferentialGps mode a DGPS solution is a fix.
+                AgGPS262 trimble = new AgGPS262(null);
+                trimble.IsLogging = true;
+                Assert.False(trimble.IsLogging);
+                trimble.DisableMessages();
+                trimble.Port = Device.Program(Device.Gps);
+                trimble.Connect();
+                trimble.ChangeOperationMode(PositionFixMode.DifferentialGps);
+                device.Write(Epoch(2));
+                Device.Wait(() => trimble.Main.Mode == SolutionType.Dgps, 5000, "DGPS", trimble.Update);
+                Assert.True(trimble.Main.PositionFix);
+                trimble.Dispose();
             }
 
             JohnDeere deere = new JohnDeere(null);

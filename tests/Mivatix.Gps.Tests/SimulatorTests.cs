@@ -99,6 +99,10 @@ namespace Mivatix.Gps.Tests
             File.WriteAllText(file, "SPEED;5\nCOORD;4.0;50.0;100\nCOORD;4.001;50.0\nCOORD;4.002;50.0;100\n");
             Exception e = Assert.Throws<Exception>(() => new GpsSim(file));
             Assert.Equal("Invalid COORD rule on line 3.", e.Message);
+
+            // With one COORD rule there is no route: the simulator stays at it.
+            File.WriteAllText(file, "SPEED;5\nCOORD;4.0;50.0;100\n");
+            Assert.Equal(4.0 * DEG, new GpsSim(file).Main.geoPos.lon, 9);
         }
     }
 }
