@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO.Ports;
+using System.Text;
 using Mivatix.Common;
 
 
@@ -324,14 +325,13 @@ namespace Mivatix.Gps
 
             public void Parse(byte[] MsgBlock)
             {
-                // BitConverter.ToString gives hyphen-separated hex pairs such as "41-42-00", not
-                // decoded text. Each 20-byte field therefore yields a 59-character string, and the
-                // 40-byte product name yields 119 characters.
-                RxSerialNumber = BitConverter.ToString(MsgBlock, HEADERSIZE + 148, 20);
-                RxName = BitConverter.ToString(MsgBlock, HEADERSIZE + 168, 20);
-                RxVersion = BitConverter.ToString(MsgBlock, HEADERSIZE + 188, 20);
-                AntType = BitConverter.ToString(MsgBlock, HEADERSIZE + 228, 20);
-                ProductName = BitConverter.ToString(MsgBlock, HEADERSIZE + 320, 40);
+                // Each field is ASCII text padded with zero bytes: 20 bytes, and 40 for the product
+                // name.
+                RxSerialNumber = Encoding.ASCII.GetString(MsgBlock, HEADERSIZE + 148, 20).TrimEnd('\0');
+                RxName = Encoding.ASCII.GetString(MsgBlock, HEADERSIZE + 168, 20).TrimEnd('\0');
+                RxVersion = Encoding.ASCII.GetString(MsgBlock, HEADERSIZE + 188, 20).TrimEnd('\0');
+                AntType = Encoding.ASCII.GetString(MsgBlock, HEADERSIZE + 228, 20).TrimEnd('\0');
+                ProductName = Encoding.ASCII.GetString(MsgBlock, HEADERSIZE + 320, 40).TrimEnd('\0');
             }
         }
 

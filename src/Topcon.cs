@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Text;
 using Mivatix.Common;
 using Mivatix.Crs;
 
@@ -37,10 +39,10 @@ namespace Mivatix.Gps
                 case ResetType.Soft:
                     break;
                 case ResetType.StoredPosition:
-                    commandStack.Add("/par/pos/filt/reset,on");
+                    commandStack.Add("set,/par/pos/filt/reset,on");
                     break;
                 case ResetType.RTK:
-                    commandStack.Add("/par/pos/pd/reset,on");
+                    commandStack.Add("set,/par/pos/pd/reset,on");
                     break;
                 case ResetType.Attitude:
                     break;
@@ -89,7 +91,7 @@ namespace Mivatix.Gps
             commandStack.Add("set,/par/raw/corr/ca/code,mpnew");
             commandStack.Add("set,/par/raw/corr/ca/carrier,mpnew");
             commandStack.Add("set,/par/raw/clp/loops,on");
-            commandStack.Add("set,parameter /par/raw/clp2/loop,on");
+            commandStack.Add("set,/par/raw/clp2/loop,on");
         }
 
         public override void SetupNtripConnection(string DiCoPort, DiffCorrType DiCoType, string GgaPort, int GgaInterval)
@@ -174,11 +176,10 @@ namespace Mivatix.Gps
                     // Make sure that the header is complete.
                     if (rxBuffer.Length < start + 5) { break; } // Exit if we don't have the whole packet to finish processing
 
-                    // Read the length of the packet
-                    int length = 5 +
-                        (rxBuffer[index + 2] << 16) +
-                        (rxBuffer[index + 3] << 8) +
-                        rxBuffer[index + 4];
+                    // Read the length of the packet: three hex characters; an ID without them is no packet
+                    int length;
+                    if (!int.TryParse(Encoding.ASCII.GetString(rxBuffer, index + 2, 3), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out length)) { index++; continue; }
+                    length += 5;
 
                     // Make sure we have the entire specified packet, else stop the loop.
                     if (rxBuffer.Length < start + length) break; // Exit
@@ -437,8 +438,8 @@ namespace Mivatix.Gps
                 DateTime result = new DateTime();
 
                 // The local hour minus the UTC hour is added to the time of day. The result is
-                // therefore local clock time. It can go negative across midnight, and the date
-                // part stays at the default.
+                // therefore local clock time, wrapped into the day, and the date part stays at the
+                // default.
                 int hoursOffset = DateTime.Now.Hour - DateTime.UtcNow.Hour;
                 // The time of day is in milliseconds. For example, 45296789 gives 12 h 34 min 56 s
                 // and 789 ms before the offset is applied.
@@ -446,7 +447,7 @@ namespace Mivatix.Gps
                 long totalSeconds = Convert.ToInt64((sRcvTime.tod - milliSeconds) / 1000);
                 int minutes = Convert.ToInt32((totalSeconds - (totalSeconds % 60)) / 60);
                 totalSeconds = totalSeconds % 60;
-                int hours = Convert.ToInt32(hoursOffset + (minutes - (minutes % 60)) / 60);
+                int hours = Convert.ToInt32(hoursOffset + 24 + (minutes - (minutes % 60)) / 60) % 24;
                 minutes = minutes % 60;
 
                 result = result.AddHours(hours);

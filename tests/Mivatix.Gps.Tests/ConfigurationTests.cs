@@ -98,7 +98,7 @@ namespace Mivatix.Gps.Tests
                     "set,/par/pos/gps/sat,on", "set,/par/pos/glo/fcn,on", "set,/par/pos/sys,{on,on}", "set,/par/pos/pd/inuse,-1",
                     "set,/par/pos/pd/nrs/mode,on", "set,/par/pos/pd/nrs/lim,1000", "set,/par/pos/elm,10", "set,/par/pos/pd/mode,extrap",
                     "set,/par/raw/corr/ca/code,mpnew", "set,/par/raw/corr/ca/carrier,mpnew", "set,/par/raw/clp/loops,on",
-                    "set,parameter /par/raw/clp2/loop,on", "set,/par/pos/elm,12", "set,/par/reset,yes" },
+                    "set,/par/raw/clp2/loop,on", "set,/par/pos/elm,12", "set,/par/reset,yes", "set,/par/pos/pd/reset,on" },
                     Configure(device, legacyE, "em,,/msg/jps/DL:2", () =>
                     {
                         legacyE.SetupAsRover(DiffCorrType.CMR, ChannelConfiguration.DualFreq, "c", 15, false, false, true, false, false, false);
@@ -106,6 +106,7 @@ namespace Mivatix.Gps.Tests
                         legacyE.ChangeOperationMode(PositionFixMode.RTK_Fix_Hold);
                         legacyE.ElevationMask = 12;
                         legacyE.Reset(ResetType.Hard);
+                        legacyE.Reset(ResetType.RTK);
                     }));
 
                 // The NMEA interval is written with a decimal point on a comma-decimal machine too.

@@ -56,16 +56,13 @@ namespace Mivatix.Gps.Tests
         }
 
         /// <summary>
-        /// TPS message: two ID characters and the body length as three bytes, high byte first.
+        /// TPS message: two ID characters and the body length as three hex characters.
         /// </summary>
         public byte[] Tps(string id)
         {
-            int body = bytes.Length - 5;
             bytes[0] = (byte)id[0];
             bytes[1] = (byte)id[1];
-            bytes[2] = (byte)(body >> 16);
-            bytes[3] = (byte)(body >> 8);
-            bytes[4] = (byte)body;
+            Put(2, Ascii((bytes.Length - 5).ToString("X3")));
             return (byte[])bytes.Clone();
         }
 

@@ -12,6 +12,10 @@ namespace Mivatix.Gps.Tests
         [Fact]
         public void LegacyEDecodesTpsMessages()
         {
+            // A host west of UTC, in the early hours
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Etc/GMT+5");
+            TimeZoneInfo.ClearCachedData();
             using (Device device = new Device(Device.Gps))
             {
                 LegacyE receiver = new LegacyE(Device.LogFolder());
@@ -24,7 +28,7 @@ namespace Mivatix.Gps.Tests
                 device.Write(Frame.Join(
                     new Frame(13).Put(5, (byte)1).Put(8, (byte)12).Put(9, (byte)7).Put(10, (byte)10).Put(11, (byte)5).Tps("PS"),
                     new Frame(18).Put(5, 0.9f).Put(9, 1.4f).Tps("DP"),
-                    new Frame(9).Put(5, 37230500).Tps("~~"),
+                    new Frame(9).Put(5, 8430500).Tps("~~"),
                     new Frame(5 + 24).Put(5, Frame.Ascii(",1,2,{A,C,27,2,500,3,99}")).Tps("DL"),
                     new Frame(30).Put(5, baseEcef[0]).Put(13, baseEcef[1]).Put(21, baseEcef[2]).Tps("BI")));
 
@@ -49,7 +53,9 @@ namespace Mivatix.Gps.Tests
                 Assert.Equal(new[] { 0f, 0.9f, 1.4f }, receiver.DOP);
                 SatUsage sats = receiver.Sats_Main;
                 Assert.Equal(new[] { 12, 10, 7, 5 }, new int[] { sats.gpsAvail, sats.gpsUsed, sats.gloAvail, sats.gloUsed });
-                Assert.Equal(new TimeSpan(0, 0, 20, 30, 500), new TimeSpan(0, 0, receiver.UTC.Minute, receiver.UTC.Second, receiver.UTC.Millisecond));
+                // The receiver's 02:20:30.5 in local time of day, wrapped back into the day
+                TimeSpan local = new TimeSpan(0, 2, 20, 30, 500) + TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow);
+                Assert.Equal(TimeSpan.FromTicks((local.Ticks + TimeSpan.TicksPerDay) % TimeSpan.TicksPerDay), receiver.UTC.TimeOfDay);
                 BaseInfo baseInfo = receiver.Base;
                 Assert.Equal(27, baseInfo.BaseID);
                 Assert.Equal(DiffCorrType.CMR, baseInfo.DiffCorrType);
@@ -64,6 +70,8 @@ namespace Mivatix.Gps.Tests
                 Assert.Equal(baseInfo.BaseLine, again.BaseLine);
                 receiver.Dispose();
             }
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
         }
     }
 }
