@@ -23,6 +23,17 @@ namespace Mivatix.Gps.Tests
         }
 
         /// <summary>
+        /// Writes a reply split after its first count bytes, so that it arrives in two reads, and
+        /// waits for it.
+        /// </summary>
+        private static void ReplyInTwoReads(Device device, byte[] frame, int count, Func<bool> received)
+        {
+            device.Write(frame.Take(count).ToArray());
+            Thread.Sleep(300);
+            Reply(device, frame.Skip(count).ToArray(), received);
+        }
+
+        /// <summary>
         /// Sends "+++" through CommandMode and waits for CommandModeChanged(true) after the timer's
         /// wait of about 1.6 s.
         /// </summary>
@@ -76,8 +87,8 @@ namespace Mivatix.Gps.Tests
                 // A read shorter than an identifier, and a reply cut off at the buffer start, are
                 // skipped; the next whole reply is taken.
                 satel.Parse(new[] { (byte)'7' });
-                satel.Parse(System.Text.Encoding.ASCII.GetBytes("5dBm"));
-                satel.Parse(System.Text.Encoding.ASCII.GetBytes("-090dBm"));
+                satel.Parse(Frame.Ascii("5dBm"));
+                satel.Parse(Frame.Ascii("-090dBm"));
                 Assert.Equal("-090dBm", satel.FieldStrength);
             }
         }
@@ -132,10 +143,7 @@ namespace Mivatix.Gps.Tests
                 Assert.Equal(1, adl.MsgCounter.getFreq);
 
                 // A reply split across two reads is taken, and counted, once it is complete.
-                byte[] frequency = Frame.Modem(0xBC, 0x00, 0x1A, 0x8D, 0xF4, 0xA0);
-                device.Write(frequency.Take(5).ToArray());
-                Thread.Sleep(300);
-                Reply(device, frequency.Skip(5).ToArray(), () => adl.Frequency == 0x1A8DF4A0);
+                ReplyInTwoReads(device, Frame.Modem(0xBC, 0x00, 0x1A, 0x8D, 0xF4, 0xA0), 5, () => adl.Frequency == 0x1A8DF4A0);
                 Assert.Equal(2, adl.MsgCounter.getFreq);
 
                 device.Clear();
@@ -225,10 +233,7 @@ namespace Mivatix.Gps.Tests
                 device.Clear();
                 pdl.RequestRSSI();
                 device.WaitFor(Frame.Latin1(Requests(0x52)));
-                byte[] rssi = Frame.Modem(0xD2, 123, 0);
-                device.Write(rssi.Take(4).ToArray());
-                Thread.Sleep(300);
-                Reply(device, rssi.Skip(4).ToArray(), () => pdl.SignalStrength == -118);
+                ReplyInTwoReads(device, Frame.Modem(0xD2, 123, 0), 4, () => pdl.SignalStrength == -118);
                 Assert.Equal(1, pdl.MsgCounter.getRSSI);
 
                 // Connecting again leaves command mode with a warm reset first.
