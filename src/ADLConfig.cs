@@ -222,7 +222,7 @@ namespace Mivatix.Gps
             if (isCommandModeEnabled)
             {
                 // Frame layout: SOH, command, then checksum = 0xFF - 0x46 = 0xB9 (see CheckSum).
-                Byte[] message = {0x01, 0x46, 0xB9};
+                Byte[] message = {SOH, 0x46, 0xB9};
                 Request(message);
             }
         }
@@ -237,40 +237,40 @@ namespace Mivatix.Gps
             {
                 Byte[] message;
 
-                message = new Byte[] {0x01, 0x02, 0xFD};    //Get Baudrate
+                message = new Byte[] {SOH, 0x02, 0xFD};    //Get Baudrate
                 Request(message);
 
-                message = new Byte[] {0x01, 0x04, 0xFB};    //Get Channel
+                message = new Byte[] {SOH, 0x04, 0xFB};    //Get Channel
                 Request(message);
 
-                message = new Byte[] {0x01, 0x0A, 0xF5};    //Get Forward Error Correction
+                message = new Byte[] {SOH, 0x0A, 0xF5};    //Get Forward Error Correction
                 Request(message);
 
-                message = new Byte[] {0x01, 0x17, 0xE8};    //Get Parity
+                message = new Byte[] {SOH, 0x17, 0xE8};    //Get Parity
                 Request(message);
 
-                message = new Byte[] {0x01, 0x2A, 0xD5};    //Get Squelch
+                message = new Byte[] {SOH, 0x2A, 0xD5};    //Get Squelch
                 Request(message);
 
-                message = new Byte[] {0x01, 0x2C, 0xD3};    //Get Modulation
+                message = new Byte[] {SOH, 0x2C, 0xD3};    //Get Modulation
                 Request(message);
 
-                message = new Byte[] { 0x01, 0x55, 0xAA };  //Get Carrier Sense Multiple Access mode
+                message = new Byte[] { SOH, 0x55, 0xAA };  //Get Carrier Sense Multiple Access mode
                 Request(message);
 
-                message = new Byte[] {0x01, 0x0C, 0xF3};    //Get Scrambling
+                message = new Byte[] {SOH, 0x0C, 0xF3};    //Get Scrambling
                 Request(message);
 
-                message = new Byte[] {0x01, 0x06, 0xF9};    //Get Link Speed
+                message = new Byte[] {SOH, 0x06, 0xF9};    //Get Link Speed
                 Request(message);
 
-                message = new Byte[] {0x01, 0x08, 0xF7};    //Get Protocol
+                message = new Byte[] {SOH, 0x08, 0xF7};    //Get Protocol
                 Request(message);
 
-                message = new Byte[] {0x01, 0x36, 0xC9};    //Get Bandwidth
+                message = new Byte[] {SOH, 0x36, 0xC9};    //Get Bandwidth
                 Request(message);
 
-                message = new Byte[] {0x01, 0x3C, 0xC3};    //Get Frequency
+                message = new Byte[] {SOH, 0x3C, 0xC3};    //Get Frequency
                 Request(message);
 
                 if (StatusMessageReceived != null) StatusMessageReceived("Request settings");
@@ -307,17 +307,17 @@ namespace Mivatix.Gps
                 switch (type)
                 {
                     case 1:
-                        message = new Byte[] { 0x01, 0x1D, 0x01, 0xE1 };
+                        message = new Byte[] { SOH, 0x1D, 0x01, 0xE1 };
                         if (StatusMessageReceived != null) StatusMessageReceived("Warm reset command send...");
                         break;
 
                     case 2:
-                        message = new Byte[] { 0x01, 0x1D, 0x02, 0xE0 };
+                        message = new Byte[] { SOH, 0x1D, 0x02, 0xE0 };
                         if (StatusMessageReceived != null) StatusMessageReceived("Hard reset command send...");
                         break;
 
                     default:
-                        message = new Byte[] { 0x01, 0x1D, 0x00, 0xE2 };
+                        message = new Byte[] { SOH, 0x1D, 0x00, 0xE2 };
                         if (StatusMessageReceived != null) StatusMessageReceived("Cold reset command send...");
                         break;
                 }
@@ -347,7 +347,7 @@ namespace Mivatix.Gps
                 isProgramming = true;
                 cntProgramming = 0;
 
-                Byte[] message = {0x01, 0x1E, 0xE1};
+                Byte[] message = {SOH, 0x1E, 0xE1};
                 Request(message);
 
                 if (!requestTimer.Enabled)
@@ -448,7 +448,7 @@ namespace Mivatix.Gps
                 // Send the binary data in a byte array
                 Byte[] message;
 
-                message = new Byte[] { 0x01, 0x46, 0xB9 };
+                message = new Byte[] { SOH, 0x46, 0xB9 };
                 Request(message);
             }
         }
@@ -1478,7 +1478,7 @@ namespace Mivatix.Gps
                 if (value <= MAX_CHANNEL && isCommandModeEnabled)
                 {
                     // Send the binary data in a byte array
-                    var message = new Byte[] {0x01, 0x03, value, 0x00};
+                    var message = new Byte[] {SOH, 0x03, value, 0x00};
 
                     CalculateCheckSum(message);
                     
@@ -1488,11 +1488,11 @@ namespace Mivatix.Gps
 
                     // Reads back both channel and frequency, since changing the channel also
                     // changes the frequency the modem reports.
-                    message = new Byte[] {0x01, 0x04, 0xFB};
+                    message = new Byte[] {SOH, 0x04, 0xFB};
 
                     Request(message);
 
-                    message = new Byte[] {0x01, 0x3C, 0xC3};
+                    message = new Byte[] {SOH, 0x3C, 0xC3};
 
                     Request(message);
                 }
@@ -1518,7 +1518,7 @@ namespace Mivatix.Gps
                 {
                     // Byte 2 is the code and byte 3 the checksum. Unlisted speeds are sent as code
                     // 0x00, which is 19200.
-                    Byte[] msg = {0x01, 0x01, 0x00, 0x00};
+                    Byte[] msg = {SOH, 0x01, 0x00, 0x00};
 
                     switch (value)
                     {
@@ -1551,7 +1551,7 @@ namespace Mivatix.Gps
                     Request(msg);
 
                     // Get baudrate to confirm/update status
-                    var message = new Byte[] {0x01, 0x02, 0xFD};
+                    var message = new Byte[] {SOH, 0x02, 0xFD};
                     // The reply updates Baudrate and raises SettingsReceived. The getter changes
                     // only then.
                     Request(message);
@@ -1572,7 +1572,7 @@ namespace Mivatix.Gps
                 if (isCommandModeEnabled)
                 {
                    // Unlisted speeds are sent as code 0x03, which is 9600.
-                   Byte[] msg = {0x01, 0x05, 0x00, 0x00};
+                   Byte[] msg = {SOH, 0x05, 0x00, 0x00};
 
                     switch (value)
                     {
@@ -1596,7 +1596,7 @@ namespace Mivatix.Gps
                     Request(msg);
 
                     // Get link speed to confirm/update status 
-                    var message = new Byte[] {0x01, 0x06, 0xF9};
+                    var message = new Byte[] {SOH, 0x06, 0xF9};
                     Request(message);
                 }
             }
@@ -1620,7 +1620,7 @@ namespace Mivatix.Gps
             {
                 if (isCommandModeEnabled)
                 {
-                    Byte[] msg = {0x01, 0x09, 0x00, 0x00};
+                    Byte[] msg = {SOH, 0x09, 0x00, 0x00};
 
                     if (value == false)
                         msg[2] = 0x00;
@@ -1633,7 +1633,7 @@ namespace Mivatix.Gps
                     Request(msg);
 
                     // Confirm/Update status variable
-                    var message = new Byte[] {0x01, 0x0A, 0xF5};
+                    var message = new Byte[] {SOH, 0x0A, 0xF5};
                     Request(message);
                 }
             }
@@ -1651,7 +1651,7 @@ namespace Mivatix.Gps
             {
                 if (isCommandModeEnabled == true)
                 {
-                    Byte[] msg = {0x01, 0x0B, 0x00, 0x00};
+                    Byte[] msg = {SOH, 0x0B, 0x00, 0x00};
 
                     if (value == false)
                         msg[2] = 0x00;
@@ -1664,7 +1664,7 @@ namespace Mivatix.Gps
                     Request(msg);
 
                     // Confirm/Update status variable
-                    var message = new Byte[] {0x01, 0x0C, 0xF3};
+                    var message = new Byte[] {SOH, 0x0C, 0xF3};
                     Request(message);
                 }
             }
@@ -1682,7 +1682,7 @@ namespace Mivatix.Gps
             {
                 if (isCommandModeEnabled)
                 {
-                    Byte[] msg = {0x01, 0x54, 0x00, 0x00};
+                    Byte[] msg = {SOH, 0x54, 0x00, 0x00};
 
                     if (value == false)
                         msg[2] = 0x00;
@@ -1695,7 +1695,7 @@ namespace Mivatix.Gps
                     Request(msg);
 
                     // Confirm/Update status variable
-                    var message = new Byte[] { 0x01, 0x55, 0xAA };
+                    var message = new Byte[] { SOH, 0x55, 0xAA };
                     Request(message);
                 }
             }
@@ -1715,7 +1715,7 @@ namespace Mivatix.Gps
                 {
                     // Byte 2 is 0x01, bytes 3 to 6 hold the value big-endian, and byte 7 is the
                     // checksum.
-                    var msg = new Byte[] {0x01, 0x39, 0x01, 0x00, 0x00, 0x00, 0x00, 0x00};
+                    var msg = new Byte[] {SOH, 0x39, 0x01, 0x00, 0x00, 0x00, 0x00, 0x00};
                       
                     Byte[] arrFreq = BitConverter.GetBytes(value);
                     // GetBytes gives host order (little-endian on Windows). Reversing it yields
@@ -1729,7 +1729,7 @@ namespace Mivatix.Gps
                     Request(msg);
 
                     // Confirm/Update status variable
-                    var message = new Byte[] { 0x01, 0x3C, 0xC3 };
+                    var message = new Byte[] { SOH, 0x3C, 0xC3 };
                     Request(message);
                 }
             }
@@ -1747,7 +1747,7 @@ namespace Mivatix.Gps
             {
                 if (isCommandModeEnabled)
                 {
-                    Byte[] msg = {0x01, 0x16, 0x00, 0x00};
+                    Byte[] msg = {SOH, 0x16, 0x00, 0x00};
 
                     switch (value)
                     {
@@ -1771,7 +1771,7 @@ namespace Mivatix.Gps
                     Request(msg);
 
                     // Confirm/Update status variable
-                    var message = new Byte[] {0x01, 0x17, 0xE8};
+                    var message = new Byte[] {SOH, 0x17, 0xE8};
                     Request(message);
                 }
             }
@@ -1788,7 +1788,7 @@ namespace Mivatix.Gps
             {
                 if (isCommandModeEnabled)
                 {
-                    Byte[] msg = {0x01, 0x29, 0x00, 0x00};
+                    Byte[] msg = {SOH, 0x29, 0x00, 0x00};
 
                     switch (value)
                     {
@@ -1815,7 +1815,7 @@ namespace Mivatix.Gps
                     Request(msg);
 
                     // Confirm/Update status variable
-                    var message = new Byte[] {0x01, 0x2A, 0xD5};
+                    var message = new Byte[] {SOH, 0x2A, 0xD5};
                     Request(message);
                 }
             }
@@ -1834,7 +1834,7 @@ namespace Mivatix.Gps
                 if (isCommandModeEnabled)
                 {
                     // Unmapped values such as UnKnown are sent as code 0x00.
-                    Byte[] msg = {0x01, 0x07, 0x00, 0x00};
+                    Byte[] msg = {SOH, 0x07, 0x00, 0x00};
 
                     switch (value)
                     {
@@ -1898,7 +1898,7 @@ namespace Mivatix.Gps
             {
                 if (isCommandModeEnabled)
                 {
-                    Byte[] msg = {0x01, 0x2B, 0x00, 0x00};
+                    Byte[] msg = {SOH, 0x2B, 0x00, 0x00};
 
                     switch (value)
                     {
@@ -1919,7 +1919,7 @@ namespace Mivatix.Gps
                     Request(msg);
 
                     // Confirm/Update status variable
-                    var message = new Byte[] {0x01, 0x2C, 0xD3};
+                    var message = new Byte[] {SOH, 0x2C, 0xD3};
                     Request(message);
                 }
             }
@@ -1940,7 +1940,7 @@ namespace Mivatix.Gps
                     // Byte 2 is fixed at 0x04, byte 3 is the bandwidth code and byte 4 the
                     // checksum. Values other than the two listed are sent as 0x00, which is 25
                     // kHz.
-                    var msg = new Byte[] {0x01, 0x70, 0x04, 0x00, 0x00};
+                    var msg = new Byte[] {SOH, 0x70, 0x04, 0x00, 0x00};
 
                     switch (value)
                     {
@@ -1958,7 +1958,7 @@ namespace Mivatix.Gps
                     Request(msg);
 
                     // Confirm/Update status variable
-                    var message = new Byte[] {0x01, 0x36, 0xC9};
+                    var message = new Byte[] {SOH, 0x36, 0xC9};
                     Request(message);
                 }
             }
