@@ -124,7 +124,7 @@ namespace Mivatix.Gps
             while (rxIdx < rxBuffer.Length - 2)
             {
                 // Get the header information at next position (the first loop is only usefull when the answer is delayed compared to the request)
-                frameId = (SL_Identifier)((rxBuffer[rxIdx] & 0xffff) << 16 | (rxBuffer[rxIdx + 1] & 0xff) << 8 | rxBuffer[rxIdx + 2]);
+                frameId = (SL_Identifier)((rxBuffer[rxIdx] & 0xff) << 16 | (rxBuffer[rxIdx + 1] & 0xff) << 8 | rxBuffer[rxIdx + 2]);
 
                 // Only identifiers in SL_Identifier are handled; any other position just advances
                 // the index.
@@ -141,19 +141,19 @@ namespace Mivatix.Gps
                                 // back selects a 7-byte message, otherwise 8 bytes from five back.
                                 if (rxBuffer[rxIdx - 4] == '-')
                                 {
-                                    messageStart = (int)(rxIdx - 4);
+                                    messageStart = rxIdx - 4;
                                     lenMsg = 7;
                                 }
                                 else
                                 {
-                                    messageStart = (int)(rxIdx - 5);
+                                    messageStart = rxIdx - 5;
                                     lenMsg = 8;
                                 }
                                 break;
                             case SL_Identifier.Freq:
                                 // Frequency text takes the 10 bytes before the identifier plus the
                                 // identifier itself, 13 bytes in all.
-                                messageStart = (int)(rxIdx - 10);
+                                messageStart = rxIdx - 10;
                                 lenMsg = 13;
                                 break;
                         }
