@@ -558,9 +558,8 @@ namespace Mivatix.Gps
                 return;
             }
 
-            var tempBytes = RxBytes - prevRxBytes;
             // The timer fires once per second, so the byte delta times 8 gives bits per second.
-            RxBps = tempBytes * 8;// Bits per Second
+            RxBps = (RxBytes - prevRxBytes) * 8;// Bits per Second
 
             prevRxBytes = RxBytes;
         }
@@ -696,16 +695,16 @@ namespace Mivatix.Gps
 
                 // HTTP Basic authentication: Base64 of "user:password" in ASCII; non-ASCII
                 // characters become "?".
-                var temp = ToBase64(ntripSettings.Username + ":" + ntripSettings.Password);
+                var credentials = ToBase64(ntripSettings.Username + ":" + ntripSettings.Password);
                 var header = "GET /" + ntripSettings.Stream + " HTTP/1.1\r\n";
                 header += string.Format("User-Agent: {0}\r\n", userAgent);
-                header += "Authorization: Basic " + temp + "\r\n";
+                header += "Authorization: Basic " + credentials + "\r\n";
                 header += "Accept: */*\r\nConnection: close\r\n";
                 header += "\r\n";
 
                 WriteLogMessage(string.Empty);
                 // Credentials are masked in the diagnostic log.
-                WriteLogMessage(header.Replace(temp, "*****"));
+                WriteLogMessage(header.Replace(credentials, "*****"));
 
                 var buffer = myAsciiEncoder.GetBytes(header);
                 TxBytes += myNtripConnection.Send(buffer);
