@@ -852,8 +852,7 @@ namespace Mivatix.Gps
         {
             // Split keeps empty entries, so ",," yields "" and each index stays equal to its field
             // position.
-            String[] words = sentence.Split(new char[] { ',' });
-            return words;
+            return sentence.Split(new char[] { ',' });
         }
 
         /// <summary>

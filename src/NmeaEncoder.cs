@@ -16,12 +16,11 @@ namespace Mivatix.Gps
             int checksum = 0;
             int dollarSign = sentence.IndexOf("$", StringComparison.Ordinal);
             int starSign = sentence.IndexOf("*", StringComparison.Ordinal);
-            char[] array = sentence.ToCharArray();
 
             // Start at 1 to ignore "$" character
             for (int i = dollarSign + 1; i < starSign; i++)
             {
-                checksum = checksum ^ array[i];
+                checksum = checksum ^ sentence[i];
             }
             // Two uppercase hex digits, e.g. XOR value 10 gives "0A", as NMEA expects after the
             // "*".
@@ -36,9 +35,9 @@ namespace Mivatix.Gps
 
         public static string ToLatitudeString(double latitude)
         {
-            double temp = Math.Abs(latitude);
-            int degrees = (int)Math.Floor(temp);
-            double minutes = (temp - degrees) * 60;
+            double absoluteLatitude = Math.Abs(latitude);
+            int degrees = (int)Math.Floor(absoluteLatitude);
+            double minutes = (absoluteLatitude - degrees) * 60;
             string hemisphere = (latitude >= 0) ? "N" : "S";
 
             // Invariant culture formatting keeps "." as the decimal separator; 50.6875 gives
@@ -48,9 +47,9 @@ namespace Mivatix.Gps
 
         public static string ToLongitudeString(double longitude)
         {
-            double temp = Math.Abs(longitude);
-            int degrees = (int)Math.Floor(temp);
-            double minutes = (temp - degrees) * 60;
+            double absoluteLongitude = Math.Abs(longitude);
+            int degrees = (int)Math.Floor(absoluteLongitude);
+            double minutes = (absoluteLongitude - degrees) * 60;
             string hemisphere = (longitude >= 0) ? "E" : "W";
 
             // Longitude degrees are padded to three digits, e.g. -4.5 gives "00430.0000000,W,".

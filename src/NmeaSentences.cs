@@ -123,8 +123,7 @@ namespace Mivatix.Gps
 
             // The checksum is computed on text that already holds "$" and "*", so GenerateChecksum
             // has to skip them.
-            System.String checksum = NmeaEncoder.GenerateChecksum(sentence);
-            sentence += checksum;
+            sentence += NmeaEncoder.GenerateChecksum(sentence);
             sentence += "\r\n"; // carriage return, line feed
 
             return sentence;
@@ -147,10 +146,10 @@ namespace Mivatix.Gps
             string sentence = "";
             // One sentence per four satellites, rounded up, and one for no satellites; with NrSV 8
             // this gives 2.
-            int fullCycles = Math.Max(1, (NrSV + 3) / 4);
-            for (int iGSV = 0; iGSV < fullCycles; iGSV++)
+            int numberOfSentences = Math.Max(1, (NrSV + 3) / 4);
+            for (int iGSV = 0; iGSV < numberOfSentences; iGSV++)
             {
-                sentence += GenerateSentence(iGSV, fullCycles);
+                sentence += GenerateSentence(iGSV, numberOfSentences);
             }
 
             return sentence;
@@ -179,8 +178,7 @@ namespace Mivatix.Gps
             }
             sentence += "*";
 
-            System.String checksum = NmeaEncoder.GenerateChecksum(sentence);
-            sentence += checksum;
+            sentence += NmeaEncoder.GenerateChecksum(sentence);
             sentence += "\r\n"; // carriage return, line feed
 
             return sentence;
@@ -304,8 +302,7 @@ Field	    Meaning
             sentence += string.Format(NmeaEncoder.Culture,  "{0:F1},", HDOP);
             sentence += string.Format(NmeaEncoder.Culture,  "{0:F1}*", VDOP);
 
-            System.String checksum = NmeaEncoder.GenerateChecksum(sentence);
-            sentence += checksum;
+            sentence += NmeaEncoder.GenerateChecksum(sentence);
             sentence += "\r\n"; // carriage return, line feed
 
             return sentence;
@@ -344,8 +341,7 @@ Field	    Meaning
             // "D" is written as the mode indicator, marking the fix as differential.
             sentence += String.Format(NmeaEncoder.Culture, "{0:000.0},K,D*", SpeedKpH);
 
-            System.String checksum = NmeaEncoder.GenerateChecksum(sentence);
-            sentence += checksum;
+            sentence += NmeaEncoder.GenerateChecksum(sentence);
             sentence += "\r\n"; // carriage return, line feed
 
             return sentence;
@@ -365,8 +361,7 @@ Field	    Meaning
             // Local zone fields are left empty.
             sentence += string.Format("{0:0000},,*", SatelliteTime.Year);
 
-            System.String checksum = NmeaEncoder.GenerateChecksum(sentence);
-            sentence += checksum;
+            sentence += NmeaEncoder.GenerateChecksum(sentence);
             sentence += "\r\n";      // carriage return, line feed
 
             return sentence;
@@ -405,8 +400,7 @@ Field	    Meaning
             sentence += string.Format("{0},",SatelliteTime.ToString("ddMMyy"));
             sentence += ",*";
 
-            System.String checksum = NmeaEncoder.GenerateChecksum(sentence);
-            sentence += checksum;
+            sentence += NmeaEncoder.GenerateChecksum(sentence);
             sentence += "\r\n"; // carriage return, line feed
 
             return sentence;
@@ -419,8 +413,7 @@ Field	    Meaning
         {
             string sentence = "$GPSBG,*";
 
-            System.String checksum = NmeaEncoder.GenerateChecksum(sentence);
-            sentence += checksum;
+            sentence += NmeaEncoder.GenerateChecksum(sentence);
             sentence += "\r\n"; // carriage return, line feed
 
             return sentence;
