@@ -126,8 +126,7 @@ namespace Mivatix.Gps
         {
             get
             {
-                PVT Aux1 = new PVT();
-                return Aux1;
+                return new PVT();
             }
         }
 
@@ -229,7 +228,7 @@ namespace Mivatix.Gps
 
             // Sets the GGA quality values used for PPP, converging PPP and SBAS solutions. It
             // comes before saveconfig so that the saved configuration includes it.
-            commandStack.Add(String.Format("ggaquality 3 ppp 10 ppp_converging 2 waas 9"));
+            commandStack.Add("ggaquality 3 ppp 10 ppp_converging 2 waas 9");
 
             // Save this config as default
             SaveCurrentConfiguration();
@@ -298,45 +297,45 @@ namespace Mivatix.Gps
             // nothing. For example, 0x0082 queues gpggalong and gprmc. The invariant culture keeps
             // a decimal point in the interval, and F1 rounds it to one decimal, so 0.04 becomes
             // "0.0".
-            if ((messages & 0x0001) == 0x0001)
+            if ((messages & (int)NmeaMessageType.ALM) == (int)NmeaMessageType.ALM)
                 commandStack.Add(String.Format(CultureInfo.InvariantCulture, 
                     "log {1} gpalm ontime {0:F1}", interval, nmeaOutputPort));
 
-            if ((messages & 0x0002) == 0x0002)
+            if ((messages & (int)NmeaMessageType.GGA) == (int)NmeaMessageType.GGA)
                 commandStack.Add(String.Format(CultureInfo.InvariantCulture,
                     "log {1} gpggalong ontime {0:F1}", interval, nmeaOutputPort));
 
-            if ((messages & 0x0004) == 0x0004)
+            if ((messages & (int)NmeaMessageType.GLL) == (int)NmeaMessageType.GLL)
                 commandStack.Add(String.Format(CultureInfo.InvariantCulture,
                       "log {1} gpgll ontime {0:F1}", interval, nmeaOutputPort));
 
             // GRS uses a fixed 2 second period and ignores interval.
-            if ((messages & 0x0010) == 0x0010)
+            if ((messages & (int)NmeaMessageType.GRS) == (int)NmeaMessageType.GRS)
                 commandStack.Add(String.Format(CultureInfo.InvariantCulture, 
                     "log {0} gpgrs ontime 2", nmeaOutputPort));
 
-            if ((messages & 0x0020) == 0x0020)
+            if ((messages & (int)NmeaMessageType.GSA) == (int)NmeaMessageType.GSA)
                 commandStack.Add(String.Format(CultureInfo.InvariantCulture, 
                     "log {1} gpgsa ontime {0:F1}", interval, nmeaOutputPort));
 
             // GSV uses a fixed 2 second period and ignores interval.
-            if ((messages & 0x0040) == 0x0040)
+            if ((messages & (int)NmeaMessageType.GSV) == (int)NmeaMessageType.GSV)
                 commandStack.Add(String.Format(CultureInfo.InvariantCulture, 
                     "log {0} gpgsv ontime 2", nmeaOutputPort));
 
-            if ((messages & 0x0080) == 0x0080)
+            if ((messages & (int)NmeaMessageType.RMC) == (int)NmeaMessageType.RMC)
                 commandStack.Add(String.Format(CultureInfo.InvariantCulture, 
                     "log {1} gprmc ontime {0:F1}", interval, nmeaOutputPort));
 
-            if ((messages & 0x0100) == 0x0100)
+            if ((messages & (int)NmeaMessageType.VTG) == (int)NmeaMessageType.VTG)
                 commandStack.Add(String.Format(CultureInfo.InvariantCulture, 
                     "log {1} gpvtg ontime {0:F1}", interval, nmeaOutputPort));
 
-            if ((messages & 0x0200) == 0x0200)
+            if ((messages & (int)NmeaMessageType.ZDA) == (int)NmeaMessageType.ZDA)
                 commandStack.Add(String.Format(CultureInfo.InvariantCulture, 
                     "log {1} gpzda ontime {0:F1}", interval, nmeaOutputPort));
 
-            if ((messages & 0x0800) == 0x0800)
+            if ((messages & (int)NmeaMessageType.GST) == (int)NmeaMessageType.GST)
                 commandStack.Add(String.Format(CultureInfo.InvariantCulture, 
                     "log {1} gpgst ontime {0:F1}", interval, nmeaOutputPort));
 

@@ -31,22 +31,22 @@ namespace Mivatix.Gps
                 // Each reset kind maps to one receiver command; Attitude sends nothing and
                 // Invalidate only clears local state.
                 case ResetType.Hard:
-                    commandStack.Add((string)"reset 0");
+                    commandStack.Add("reset 0");
                     break;
                 case ResetType.Soft:
-                    commandStack.Add((string)"freset 0");
+                    commandStack.Add("freset 0");
                     break;
                 case ResetType.StoredPosition:
-                    commandStack.Add((string)"freset 21");
+                    commandStack.Add("freset 21");
                     break;
                 case ResetType.Configuration:
-                    commandStack.Add((string)"freset 1");
+                    commandStack.Add("freset 1");
                     break;
                 case ResetType.Ephemeris:
-                    commandStack.Add((string)"freset 3");
+                    commandStack.Add("freset 3");
                     break;
                 case ResetType.RTK:
-                    commandStack.Add((string)"pdpfilter reset");
+                    commandStack.Add("pdpfilter reset");
                     break;
                 case ResetType.Attitude:
                     break;
@@ -99,16 +99,16 @@ namespace Mivatix.Gps
             else
             {
                 // Interval is written with a decimal point whatever the culture, as in EnableMessages.
-                if ((messages & 1) == 1) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gpalm ontime {0:F1}", interval));
-                if ((messages & 2) == 2) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gpgga ontime {0:F1}", interval));
-                if ((messages & 4) == 4) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gpgll ontime {0:F1}", interval));
-                if ((messages & 16) == 16) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gpgrs ontime {0:F1}", interval));
-                if ((messages & 32) == 32) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gpgsa ontime {0:F1}", interval));
-                if ((messages & 64) == 64) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gpgsv ontime {0:F1}", interval));
-                if ((messages & 128) == 128) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gprmc ontime {0:F1}", interval));
-                if ((messages & 256) == 256) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gpvtg ontime {0:F1}", interval));
-                if ((messages & 512) == 512) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gpzda ontime {0:F1}", interval));
-                if ((messages & 2048) == 2048) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gpgst ontime {0:F1}", interval));
+                if ((messages & (int)NmeaMessageType.ALM) == (int)NmeaMessageType.ALM) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gpalm ontime {0:F1}", interval));
+                if ((messages & (int)NmeaMessageType.GGA) == (int)NmeaMessageType.GGA) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gpgga ontime {0:F1}", interval));
+                if ((messages & (int)NmeaMessageType.GLL) == (int)NmeaMessageType.GLL) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gpgll ontime {0:F1}", interval));
+                if ((messages & (int)NmeaMessageType.GRS) == (int)NmeaMessageType.GRS) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gpgrs ontime {0:F1}", interval));
+                if ((messages & (int)NmeaMessageType.GSA) == (int)NmeaMessageType.GSA) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gpgsa ontime {0:F1}", interval));
+                if ((messages & (int)NmeaMessageType.GSV) == (int)NmeaMessageType.GSV) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gpgsv ontime {0:F1}", interval));
+                if ((messages & (int)NmeaMessageType.RMC) == (int)NmeaMessageType.RMC) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gprmc ontime {0:F1}", interval));
+                if ((messages & (int)NmeaMessageType.VTG) == (int)NmeaMessageType.VTG) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gpvtg ontime {0:F1}", interval));
+                if ((messages & (int)NmeaMessageType.ZDA) == (int)NmeaMessageType.ZDA) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gpzda ontime {0:F1}", interval));
+                if ((messages & (int)NmeaMessageType.GST) == (int)NmeaMessageType.GST) commandStack.Add(string.Format(CultureInfo.InvariantCulture, "log com2 gpgst ontime {0:F1}", interval));
             }
         }
 
