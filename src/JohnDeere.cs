@@ -138,16 +138,14 @@ namespace Mivatix.Gps
         {
             get
             {
-                PVT result = new PVT();
-                return result;
+                return new PVT();
             }
         }
         public override SatUsage Sats_Aux
         {
             get
             {
-                SatUsage result = new SatUsage();
-                return result;
+                return new SatUsage();
             }
         }
 
@@ -164,16 +162,14 @@ namespace Mivatix.Gps
         {
             get
             {
-                int result = 0;
-                return result;
+                return 0;
             }
         }
         public override int RxError
         {
             get
             {
-                int result = 0;
-                return result;
+                return 0;
             }
         }
         public override int CrcErrors
@@ -207,8 +203,7 @@ namespace Mivatix.Gps
         {
             get
             {
-                LBandInfo result = new LBandInfo();
-                return result;
+                return new LBandInfo();
             }
         }
     }
