@@ -460,15 +460,15 @@ namespace Mivatix.Gps
           this.BytesReceived += bytes;
 
           // append the read bytes to the data in the internal Tick buffer
-          int l1 = rxBuffer.Length;
-          byte[] buffer = new byte[l1 + bytes];
+          int oldLength = rxBuffer.Length;
+          byte[] buffer = new byte[oldLength + bytes];
           try
           {
-            Array.Copy(rxBuffer, buffer, l1);
+            Array.Copy(rxBuffer, buffer, oldLength);
             // Reads up to the reported count into the slot after the old data, for example 30 old
             // bytes plus 12 new gives a 42-byte buffer; a shorter read shortens the buffer.
-            bytes = serialPort.Read(buffer, l1, bytes);
-            Array.Resize(ref buffer, l1 + bytes);
+            bytes = serialPort.Read(buffer, oldLength, bytes);
+            Array.Resize(ref buffer, oldLength + bytes);
 
             // save the read bytes to the buffer
             rxBuffer = buffer;
@@ -482,7 +482,7 @@ namespace Mivatix.Gps
           if (_isLogging)
           {
             // Logs only the new slice, so bytes kept in rxBuffer across calls are not written twice.
-            this.sbfLog.Write(rxBuffer, l1, bytes);
+            this.sbfLog.Write(rxBuffer, oldLength, bytes);
             this.TotalBytesLogged += bytes;
           }
 

@@ -24,7 +24,7 @@ namespace Mivatix.Gps
       // Check if stream is incomplete and cannot be decoded now
       if (rxBuffer[rxBuffer.Length - 1] != NmeaDecoder.NL)
       {
-        byte[] tmp = new byte[0xff];
+        byte[] reversedTrail = new byte[0xff];
         int i = 0;
         int j = rxBuffer.Length - 1;
 
@@ -38,7 +38,7 @@ namespace Mivatix.Gps
           // Copy the buffer end to the preliminary trail
           while (j > 0 && i < 0xff && rxBuffer[j] != NmeaDecoder.NL && rxBuffer[j - 1] != NmeaDecoder.CR)
           {
-            tmp[i++] = rxBuffer[j--];
+            reversedTrail[i++] = rxBuffer[j--];
           }
 
           // The last byte is suspicious, because it cannot be evaluated without
@@ -46,14 +46,14 @@ namespace Mivatix.Gps
           // Special case: Start of rx-buffer reached and this is not a message.
           if (j == 0)
           {
-            tmp[i++] = rxBuffer[j];
+            reversedTrail[i++] = rxBuffer[j];
           }
 
           // Copy onto exact fit trail, reverse order
           int k = 0;
           trail = new byte[i];
           for (j = i - 1; j >= 0; j--)
-            trail[k++] = tmp[j];
+            trail[k++] = reversedTrail[j];
         }
       }
 

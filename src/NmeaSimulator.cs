@@ -89,19 +89,19 @@ namespace Mivatix.Gps
             {
                 // Copies the main solution so time, mode and fix flag match, then replaces only
                 // the position.
-                PVT re = this.Main;
+                PVT aux = this.Main;
                 Crs.Geodetic originalLLA = new Crs.Geodetic();
                 originalLLA.FromRadians(this.Main.geoPos.lat, this.Main.geoPos.lon, this.Main.geoPos.alt);
 
                 // calculate aux position based on reported heading
                 Crs.Geodetic auxPosition = Crs.CrsDefs.Destination(originalLLA, this.TwinHeading, 3f);
 
-                double[] tmp = auxPosition.ToRadians();
-                re.geoPos.lat = tmp[0];
-                re.geoPos.lon = tmp[1];
-                re.geoPos.alt = tmp[2];
+                double[] auxRadians = auxPosition.ToRadians();
+                aux.geoPos.lat = auxRadians[0];
+                aux.geoPos.lon = auxRadians[1];
+                aux.geoPos.alt = auxRadians[2];
 
-                return re;
+                return aux;
             }
         }
 
@@ -216,23 +216,22 @@ namespace Mivatix.Gps
 
         private static string BuildChecksum(string sentence)
         {
-            Int32 num = 0;
-            char[] array = sentence.ToCharArray();
-            for (int i = 0; i < array.Length; i++)
+            Int32 checksum = 0;
+            for (int i = 0; i < sentence.Length; i++)
             {
-                if (array[i] == '$')
+                if (sentence[i] == '$')
                 {
                     continue;
                 }
-                if (array[i] == '*')
+                if (sentence[i] == '*')
                 {
                     break;
                 }
                 // XOR of the character codes; e.g. a body of "AB" gives 0x41 ^ 0x42 = 0x03,
                 // written "03".
-                num ^= array[i];
+                checksum ^= sentence[i];
             }
-            return num.ToString("X2");
+            return checksum.ToString("X2");
         }
 
         #endregion

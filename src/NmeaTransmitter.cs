@@ -20,7 +20,7 @@ namespace Mivatix.Gps
         public GPSBG MIVATIX;
         private int outputInterval;
         private int outputSelection;
-        private DateTime prev5HzTransmission;
+        private DateTime prev5sTransmission;
         private Timer threadTimer;
         private MultimediaTimer mmediaTimer;
         private readonly SerialPort port;
@@ -34,7 +34,7 @@ namespace Mivatix.Gps
             get { return 1000f / outputInterval; }
             set
             {
-                this.outputInterval = (int)((float)1000 / value);
+                this.outputInterval = (int)(1000f / value);
 
                 if (this.HasMultimediaTimer)
                     this.mmediaTimer.Period = this.outputInterval;
@@ -81,7 +81,7 @@ namespace Mivatix.Gps
             this.initTimers();
 
             // for 5 second transmissions
-            this.prev5HzTransmission = DateTime.Now;
+            this.prev5sTransmission = DateTime.Now;
 
             // defaults
             this.Interval = 1; // Hz
@@ -225,11 +225,11 @@ namespace Mivatix.Gps
             {
                 // GSA, GSV and the proprietary message share one 5 s clock, so they are sent
                 // together on the first tick after 5 s.
-                TimeSpan ts = DateTime.Now.Subtract(this.prev5HzTransmission);
+                TimeSpan ts = DateTime.Now.Subtract(this.prev5sTransmission);
 
                 if (ts.TotalMilliseconds >= 5000)
                 {
-                    this.prev5HzTransmission = DateTime.Now;
+                    this.prev5sTransmission = DateTime.Now;
 
                     if (this.IsMessageEnabled(NmeaMessageType.GSA))
                         this.port.Write(this.GSA.Encode());

@@ -108,13 +108,13 @@ namespace Mivatix.Gps
         {
             get
             {
-                float temp = (float)Math.Sqrt((double)(mean.Ve * mean.Ve + mean.Vn * mean.Vn));
+                float speed = (float)Math.Sqrt(mean.Ve * mean.Ve + mean.Vn * mean.Vn);
 
                 // re initialize if velocity has outrageous values (greater than 50 m/s)
-                if (temp > 50.0F) initialized = false;
+                if (speed > 50.0F) initialized = false;
                 // A value above 50 m/s clears the init flag, so the next valid Update restarts
                 // both filters; the high value itself is still returned.
-                return (temp);
+                return (speed);
             }
         }
 
@@ -125,10 +125,10 @@ namespace Mivatix.Gps
             {
                 // Atan2(east, north) runs clockwise from north over -π..π; adding 2π and taking
                 // the remainder maps it to 0..2π: due west gives -π/2, returned as 3π/2.
-                double temp = Math.Atan2(mean.Ve, mean.Vn);
-                temp += DOUBLE_PI;
-                temp %= DOUBLE_PI;
-                return ((float)temp);
+                double heading = Math.Atan2(mean.Ve, mean.Vn);
+                heading += DOUBLE_PI;
+                heading %= DOUBLE_PI;
+                return ((float)heading);
             }
         }
 
