@@ -37,7 +37,7 @@ namespace Mivatix.Gps
 
         bool flgSetNmeaPrecision;
         int storedNmeaBaud;
-        int an;
+        int interval;
 
         DateTime lastReceivedDiCo;
 
@@ -87,51 +87,51 @@ namespace Mivatix.Gps
             /// <summary>
             /// Adds the counts of one Parse pass to the running totals.
             /// </summary>
-            public void IncrementCounters(MessageCounters obj)
+            public void IncrementCounters(MessageCounters passCounts)
             {
-                PVTGeodetic += obj.PVTGeodetic;
-                PVTCartesian += obj.PVTCartesian;
-                AuxAntPos += obj.AuxAntPos;
-                MeasEpoch += obj.MeasEpoch;
-                XDOP += obj.XDOP;
-                GPSRawCA += obj.GPSRawCA;
-                ReceiverTime += obj.ReceiverTime;
-                ReceiverStatus += obj.ReceiverStatus;
-                TrackingStatus += obj.TrackingStatus;
-                ChannelStatus += obj.ChannelStatus;
-                DiffCorrIn += obj.DiffCorrIn;
-                BaseStation += obj.BaseStation;
-                BaseVectorCart += obj.BaseVectorCart;
-                BaseVectorGeod += obj.BaseVectorGeod;
-                EndOfPVT += obj.EndOfPVT;
-                EndOfAtt += obj.EndOfAtt;
-                EndOfMeas += obj.EndOfMeas;
-                UnparsedId += obj.UnparsedId;
+                PVTGeodetic += passCounts.PVTGeodetic;
+                PVTCartesian += passCounts.PVTCartesian;
+                AuxAntPos += passCounts.AuxAntPos;
+                MeasEpoch += passCounts.MeasEpoch;
+                XDOP += passCounts.XDOP;
+                GPSRawCA += passCounts.GPSRawCA;
+                ReceiverTime += passCounts.ReceiverTime;
+                ReceiverStatus += passCounts.ReceiverStatus;
+                TrackingStatus += passCounts.TrackingStatus;
+                ChannelStatus += passCounts.ChannelStatus;
+                DiffCorrIn += passCounts.DiffCorrIn;
+                BaseStation += passCounts.BaseStation;
+                BaseVectorCart += passCounts.BaseVectorCart;
+                BaseVectorGeod += passCounts.BaseVectorGeod;
+                EndOfPVT += passCounts.EndOfPVT;
+                EndOfAtt += passCounts.EndOfAtt;
+                EndOfMeas += passCounts.EndOfMeas;
+                UnparsedId += passCounts.UnparsedId;
             }
             /// <summary>
             /// Counts the passes in which a message type arrived more than once, which means the
             /// reader fell behind the output rate of that type.
             /// </summary>
-            public void IncrementOverruns(MessageCounters obj)
+            public void IncrementOverruns(MessageCounters passCounts)
             {
-                if (obj.PVTGeodetic > 1) PVTGeodetic++;
-                if (obj.PVTCartesian > 1) PVTCartesian++;
-                if (obj.AuxAntPos > 1) AuxAntPos++;
-                if (obj.MeasEpoch > 1) MeasEpoch++;
-                if (obj.XDOP > 1) XDOP++;
-                if (obj.GPSRawCA > 1) GPSRawCA++;
-                if (obj.ReceiverTime > 1) ReceiverTime++;
-                if (obj.ReceiverStatus > 1) ReceiverStatus++;
-                if (obj.TrackingStatus > 1) TrackingStatus++;
-                if (obj.ChannelStatus > 1) ChannelStatus++;
-                if (obj.DiffCorrIn > 1) DiffCorrIn++;
-                if (obj.BaseStation > 1) BaseStation++;
-                if (obj.BaseVectorCart > 1) BaseVectorCart++;
-                if (obj.BaseVectorGeod > 1) BaseVectorGeod++;
-                if (obj.EndOfPVT > 1) EndOfPVT++;
-                if (obj.EndOfAtt > 1) EndOfAtt++;
-                if (obj.EndOfMeas > 1) EndOfMeas++;
-                if (obj.UnparsedId > 1) UnparsedId++;
+                if (passCounts.PVTGeodetic > 1) PVTGeodetic++;
+                if (passCounts.PVTCartesian > 1) PVTCartesian++;
+                if (passCounts.AuxAntPos > 1) AuxAntPos++;
+                if (passCounts.MeasEpoch > 1) MeasEpoch++;
+                if (passCounts.XDOP > 1) XDOP++;
+                if (passCounts.GPSRawCA > 1) GPSRawCA++;
+                if (passCounts.ReceiverTime > 1) ReceiverTime++;
+                if (passCounts.ReceiverStatus > 1) ReceiverStatus++;
+                if (passCounts.TrackingStatus > 1) TrackingStatus++;
+                if (passCounts.ChannelStatus > 1) ChannelStatus++;
+                if (passCounts.DiffCorrIn > 1) DiffCorrIn++;
+                if (passCounts.BaseStation > 1) BaseStation++;
+                if (passCounts.BaseVectorCart > 1) BaseVectorCart++;
+                if (passCounts.BaseVectorGeod > 1) BaseVectorGeod++;
+                if (passCounts.EndOfPVT > 1) EndOfPVT++;
+                if (passCounts.EndOfAtt > 1) EndOfAtt++;
+                if (passCounts.EndOfMeas > 1) EndOfMeas++;
+                if (passCounts.UnparsedId > 1) UnparsedId++;
             }
         }
 
@@ -339,19 +339,19 @@ namespace Mivatix.Gps
             }
             else
             {
-                if ((Messages & 1) == 1) s += @"ALM+";
-                if ((Messages & 2) == 2) s += @"GGA+";
-                if ((Messages & 4) == 4) s += @"GLL+";
-                if ((Messages & 8) == 8) s += @"GNS+";
-                if ((Messages & 16) == 16) s += @"GRS+";
-                if ((Messages & 32) == 32) s += @"GSA+";
-                if ((Messages & 64) == 64) s += @"GSV+";
-                if ((Messages & 128) == 128) s += @"RMC+";
-                if ((Messages & 256) == 256) s += @"VTG+";
-                if ((Messages & 512) == 512) s += @"ZDA+";
-                if ((Messages & 1024) == 1024) s += @"GBS+";
-                if ((Messages & 2048) == 2048) s += @"GST+";
-                if ((Messages & 16384) == 16384) s += @"DTM+";
+                if ((Messages & (int)NmeaMessageType.ALM) == (int)NmeaMessageType.ALM) s += @"ALM+";
+                if ((Messages & (int)NmeaMessageType.GGA) == (int)NmeaMessageType.GGA) s += @"GGA+";
+                if ((Messages & (int)NmeaMessageType.GLL) == (int)NmeaMessageType.GLL) s += @"GLL+";
+                if ((Messages & (int)NmeaMessageType.GNS) == (int)NmeaMessageType.GNS) s += @"GNS+";
+                if ((Messages & (int)NmeaMessageType.GRS) == (int)NmeaMessageType.GRS) s += @"GRS+";
+                if ((Messages & (int)NmeaMessageType.GSA) == (int)NmeaMessageType.GSA) s += @"GSA+";
+                if ((Messages & (int)NmeaMessageType.GSV) == (int)NmeaMessageType.GSV) s += @"GSV+";
+                if ((Messages & (int)NmeaMessageType.RMC) == (int)NmeaMessageType.RMC) s += @"RMC+";
+                if ((Messages & (int)NmeaMessageType.VTG) == (int)NmeaMessageType.VTG) s += @"VTG+";
+                if ((Messages & (int)NmeaMessageType.ZDA) == (int)NmeaMessageType.ZDA) s += @"ZDA+";
+                if ((Messages & (int)NmeaMessageType.GBS) == (int)NmeaMessageType.GBS) s += @"GBS+";
+                if ((Messages & (int)NmeaMessageType.GST) == (int)NmeaMessageType.GST) s += @"GST+";
+                if ((Messages & (int)NmeaMessageType.DTM) == (int)NmeaMessageType.DTM) s += @"DTM+";
                 // At least one of the mapped bits must be set when Messages is not zero. If only
                 // unmapped bits are set, s is empty and Remove throws.
                 s = s.Remove(s.Length - 1);
@@ -853,15 +853,15 @@ namespace Mivatix.Gps
                 // dRn equals rad³·(1 - e2)/a², which works out to the meridian radius of curvature
                 // a(1 - e2)/(1 - e2·sin²lat)^1.5.
                 double dRn = rad * rad * rad * ((1.0 - Constants.e2) / (Constants.a * Constants.a));
-                double myTmp = dRn + sPVTgeo.Alt; 
+                double northRadius = dRn + sPVTgeo.Alt; 
                 // The east offset is divided by the radius of the parallel, (N + h)·cos(lat). Near
                 // the poles cos(lat) approaches zero and the longitude change grows without bound.
-                double myNEast = (rad + sPVTgeo.Alt) * Math.Cos(sPVTgeo.Lat);
+                double eastRadius = (rad + sPVTgeo.Alt) * Math.Cos(sPVTgeo.Lat);
 
                 // Dividing a metre offset by a radius gives radians. For example, dNorth = 1.0 m
                 // with a radius of about 6,371,000 m changes the latitude by about 1.57e-7 rad.
-                hPVA.geoPos.lat = sPVTgeo.Lat + sAuxAntPositions.SubBlocks[0].dNorth / myTmp;
-                hPVA.geoPos.lon = sPVTgeo.Lon + sAuxAntPositions.SubBlocks[0].dEast / myNEast;
+                hPVA.geoPos.lat = sPVTgeo.Lat + sAuxAntPositions.SubBlocks[0].dNorth / northRadius;
+                hPVA.geoPos.lon = sPVTgeo.Lon + sAuxAntPositions.SubBlocks[0].dEast / eastRadius;
                 // The same geoid correction as in Main is applied, so both antennas report
                 // altitude on the same reference.
                 hPVA.geoPos.alt = sPVTgeo.Alt + sAuxAntPositions.SubBlocks[0].dUp - sPVTgeo.GeoidUndulation;
@@ -1141,7 +1141,7 @@ namespace Mivatix.Gps
                 return SpeedAndHeading_Aux1.Heading;
             }
         }
-        public override int Interval { get => an; set => an = value; }
+        public override int Interval { get => interval; set => interval = value; }
 
         /// <summary>
         /// Retrieves the L-band signal decoder status
