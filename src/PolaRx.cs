@@ -110,25 +110,25 @@ namespace Mivatix.Gps
                     // Each sub-block starts SBLength bytes after the previous one, following the
                     // 16-byte header. For example, with SBLength 56, channel 2 starts at 2*56+16 =
                     // 128. The fields read below use 53 bytes per sub-block.
-                    int temp = i * SBLength + 16;
+                    int offset = i * SBLength + 16;
                     // This stops at the first sub-block that would run past the block. Entries
                     // from there up to N stay zero-filled, so SubBlocks always has exactly N
                     // entries even when the block is short.
-                    if (temp + 53 > MsgBlock.Length) break;
-                    this.SubBlocks[i].CACode = BitConverter.ToDouble(MsgBlock, temp);
-                    this.SubBlocks[i].P1_CACode = BitConverter.ToSingle(MsgBlock, temp + 8);
-                    this.SubBlocks[i].P2_CACode = BitConverter.ToSingle(MsgBlock, temp + 12);
-                    this.SubBlocks[i].L1Phase = BitConverter.ToDouble(MsgBlock, temp + 16);
-                    this.SubBlocks[i].L2Phase = BitConverter.ToDouble(MsgBlock, temp + 24);
-                    this.SubBlocks[i].L1Doppler = BitConverter.ToInt32(MsgBlock, temp + 32);
-                    this.SubBlocks[i].L2Doppler = BitConverter.ToInt32(MsgBlock, temp + 36);
-                    this.SubBlocks[i].CACN0 = BitConverter.ToInt16(MsgBlock, temp + 40);
-                    this.SubBlocks[i].P1CN0 = BitConverter.ToInt16(MsgBlock, temp + 42);
-                    this.SubBlocks[i].P2CN0 = BitConverter.ToInt16(MsgBlock, temp + 44);
-                    this.SubBlocks[i].SVID = MsgBlock[temp + 46];
-                    this.SubBlocks[i].RxChannel = MsgBlock[temp + 47];
-                    this.SubBlocks[i].LockTime = BitConverter.ToSingle(MsgBlock, temp + 48);
-                    this.SubBlocks[i].Flags = MsgBlock[temp + 52];
+                    if (offset + 53 > MsgBlock.Length) break;
+                    this.SubBlocks[i].CACode = BitConverter.ToDouble(MsgBlock, offset);
+                    this.SubBlocks[i].P1_CACode = BitConverter.ToSingle(MsgBlock, offset + 8);
+                    this.SubBlocks[i].P2_CACode = BitConverter.ToSingle(MsgBlock, offset + 12);
+                    this.SubBlocks[i].L1Phase = BitConverter.ToDouble(MsgBlock, offset + 16);
+                    this.SubBlocks[i].L2Phase = BitConverter.ToDouble(MsgBlock, offset + 24);
+                    this.SubBlocks[i].L1Doppler = BitConverter.ToInt32(MsgBlock, offset + 32);
+                    this.SubBlocks[i].L2Doppler = BitConverter.ToInt32(MsgBlock, offset + 36);
+                    this.SubBlocks[i].CACN0 = BitConverter.ToInt16(MsgBlock, offset + 40);
+                    this.SubBlocks[i].P1CN0 = BitConverter.ToInt16(MsgBlock, offset + 42);
+                    this.SubBlocks[i].P2CN0 = BitConverter.ToInt16(MsgBlock, offset + 44);
+                    this.SubBlocks[i].SVID = MsgBlock[offset + 46];
+                    this.SubBlocks[i].RxChannel = MsgBlock[offset + 47];
+                    this.SubBlocks[i].LockTime = BitConverter.ToSingle(MsgBlock, offset + 48);
+                    this.SubBlocks[i].Flags = MsgBlock[offset + 52];
                 }
             }
         }
@@ -283,7 +283,7 @@ namespace Mivatix.Gps
         private string diffCorrPort;
         private DiffCorrType diffCorrType;
 
-        private int cp;
+        private int interval;
 
         #endregion Local properties
 
@@ -575,15 +575,15 @@ namespace Mivatix.Gps
             int Messages;
             if (!_isLogging)
             {
-                Messages = 0x40089200;
+                Messages = (int)(SBF.PVTgeo | SBF.DOP | SBF.Status | SBF.EndOfEpoch | SBF.BaseInfo);
             }
             else
             {
-                Messages = 0x60989294;
+                Messages = (int)(SBF.Nav | SBF.IonUtc | SBF.RxInfo | SBF.PVTgeo | SBF.DOP | SBF.Status | SBF.EndOfEpoch | SBF.DiffCorr | SBF.Commands | SBF.GenMeas | SBF.BaseInfo);
             }
 
             //Add blocks for attitude
-            if(IsMultiAntenna) Messages = Messages + 0x10000000;
+            if(IsMultiAntenna) Messages = Messages + (int)SBF.AuxPos;
 
             // Position Interval
             commandStack.Add("SPI 0.1");
@@ -714,9 +714,9 @@ namespace Mivatix.Gps
             // Everything before Start has been consumed or skipped. The tail from Start is copied
             // to a new array, so a partial block or header survives to the next call.
             int newLength = this.rxBuffer.Length - Start;
-            byte[] newA = new byte[newLength];
-            Array.Copy(this.rxBuffer, Start, newA, 0, newLength);
-            this.rxBuffer = newA;
+            byte[] remainingBuffer = new byte[newLength];
+            Array.Copy(this.rxBuffer, Start, remainingBuffer, 0, newLength);
+            this.rxBuffer = remainingBuffer;
         }
 
         protected override void Invalidate()
@@ -753,8 +753,7 @@ namespace Mivatix.Gps
                 // Alt from the block is reduced by the geoid undulation. For example, Alt 100.0
                 // with an undulation of 47.5 gives 52.5. Aux1 does the same, but Aux2 reports Alt
                 // unchanged.
-                double alt = sPVTgeo.Alt - sPVTgeo.GeoidUndulation;
-                mainPVT.geoPos.alt = alt;
+                mainPVT.geoPos.alt = sPVTgeo.Alt - sPVTgeo.GeoidUndulation;
                 mainPVT.TOW = this.sPVTgeo.TOW;
                 mainPVT.WNc = this.sPVTgeo.WNc;
                 mainPVT.NrSV = this.sPVTgeo.NrSV;
@@ -822,8 +821,8 @@ namespace Mivatix.Gps
 
                 double SinLat, Height, Rn, Rm, Rere;
                 SinLat = Math.Sin(sPVTgeo.Lat);
-                Rere = 6.378137E6;    // radius of the Earth at the equator [m]
-                double e = 0.0066943799901413165;     // eccentricity
+                Rere = AuxAntPositions.SMA_WGS84;    // radius of the Earth at the equator [m]
+                double e = AuxAntPositions.ESQ_WGS84;     // eccentricity squared
                 // Rn is the prime-vertical radius and Rm the meridian radius. The antenna offsets
                 // in metres are divided by these, so Lat is taken to be in radians, as Math.Sin
                 // needs. For example, dNorth 6.37 m over about 6.37e6 m adds about 1e-6 rad.
@@ -908,8 +907,8 @@ namespace Mivatix.Gps
 
                 double SinLat, Height, Rn, Rm, Rere;
                 SinLat = Math.Sin(sPVTgeo.Lat);
-                Rere = 6.378137E6;    // radius of the Earth at the equator [m]
-                double e = 0.0066943799901413165;     // eccentricity
+                Rere = AuxAntPositions.SMA_WGS84;    // radius of the Earth at the equator [m]
+                double e = AuxAntPositions.ESQ_WGS84;     // eccentricity squared
                 Rn = Rere / Math.Sqrt(1 - (e * SinLat * SinLat));
                 Rm = (Rn * Rn * Rn) * (1 - e) / (Rere * Rere);
 
@@ -1100,8 +1099,7 @@ namespace Mivatix.Gps
 
                 // UTCYear counts years from 2000, so 24 gives 2024. The constructor throws when a
                 // field is out of range, for example month 0.
-                DateTime NotDefined = new DateTime(2000 + sReceiverTime.UTCYear, sReceiverTime.UTCMonth, sReceiverTime.UTCDay, sReceiverTime.UTCHour, sReceiverTime.UTCMin, sReceiverTime.UTCSec);
-                return (NotDefined);
+                return new DateTime(2000 + sReceiverTime.UTCYear, sReceiverTime.UTCMonth, sReceiverTime.UTCDay, sReceiverTime.UTCHour, sReceiverTime.UTCMin, sReceiverTime.UTCSec);
             }
         }
 
@@ -1121,8 +1119,8 @@ namespace Mivatix.Gps
 
         public override int Interval
         {
-          get  { return cp; }
-          set { cp = value;  }
+          get  { return interval; }
+          set { interval = value;  }
         }
 
         public override LBandInfo LBAS
