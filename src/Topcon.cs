@@ -163,7 +163,7 @@ namespace Mivatix.Gps
             TPSid tpsID;
 
             // Loop until we run out of data
-            while (index < rxBuffer.Length - 5)
+            while (index < rxBuffer.Length - HEADERSIZE)
             {
                 // Get ID
                 tpsID = (TPSid)(((rxBuffer[index] & 0xFF) << 8) | rxBuffer[index + 1]);
@@ -174,12 +174,12 @@ namespace Mivatix.Gps
                     int start = index;
 
                     // Make sure that the header is complete.
-                    if (rxBuffer.Length < start + 5) { break; } // Exit if we don't have the whole packet to finish processing
+                    if (rxBuffer.Length < start + HEADERSIZE) { break; } // Exit if we don't have the whole packet to finish processing
 
                     // Read the length of the packet: three hex characters; an ID without them is no packet
                     int length;
                     if (!int.TryParse(Encoding.ASCII.GetString(rxBuffer, index + 2, 3), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out length)) { index++; continue; }
-                    length += 5;
+                    length += HEADERSIZE;
 
                     // Make sure we have the entire specified packet, else stop the loop.
                     if (rxBuffer.Length < start + length) break; // Exit
@@ -361,13 +361,13 @@ namespace Mivatix.Gps
             {
                 // Index 0 is always 0 because no PDOP is decoded. Index 1 holds HDOP and index 2
                 // holds VDOP.
-                float[] rPDOP = new float[3];
+                float[] dopValues = new float[3];
 
-                rPDOP[0] = 0;
-                rPDOP[1] = sDops.hdop;
-                rPDOP[2] = sDops.vdop;
+                dopValues[0] = 0;
+                dopValues[1] = sDops.hdop;
+                dopValues[2] = sDops.vdop;
 
-                return rPDOP;
+                return dopValues;
             }
         }
         public override SatUsage Sats_Main
@@ -387,48 +387,42 @@ namespace Mivatix.Gps
         {
             get
             {
-                PVT result = new PVT();
-                return result;
+                return new PVT();
             }
         }
         public override SatUsage Sats_Aux
         {
             get
             {
-                SatUsage result = new SatUsage();
-                return result;
+                return new SatUsage();
             }
         }
         public override byte CPULoad
         {
             get
             {
-                byte result = 0;
-                return result;
+                return 0;
             }
         }
         public override int RxState
         {
             get
             {
-                int result = 0;
-                return result;
+                return 0;
             }
         }
         public override int RxError
         {
             get
             {
-                int result = 0;
-                return result;
+                return 0;
             }
         }
         public override int CrcErrors
         {
             get
             {
-                int result = 0;
-                return result;
+                return 0;
             }
         }
         public override DateTime UTC
@@ -465,8 +459,7 @@ namespace Mivatix.Gps
                 // Zero and negative values are ignored, and no command is queued for them.
                 if (value > 0)
                 {
-                    string command = string.Format("set,/par/pos/elm,{0}", value);
-                    commandStack.Add(command);
+                    commandStack.Add(string.Format("set,/par/pos/elm,{0}", value));
                 }
             }
         }
@@ -474,40 +467,35 @@ namespace Mivatix.Gps
         {
             get
             {
-                float result = 0;
-                return result;
+                return 0;
             }
         }
         public override LBandInfo LBAS
         {
             get
             {
-                LBandInfo result = new LBandInfo();
-                return result;
+                return new LBandInfo();
             }
         }
         public override float Speed
         {
             get
             {
-                float result = SpeedAndHeading_Main.Speed;
-                return result;
+                return SpeedAndHeading_Main.Speed;
             }
         }
         public override float Heading_Main
         {
             get
             {
-                float result = SpeedAndHeading_Main.Heading;
-                return result;
+                return SpeedAndHeading_Main.Heading;
             }
         }
         public override float Heading_Aux1
         {
             get
             {
-                float result = SpeedAndHeading_Aux1.Heading;
-                return result;
+                return SpeedAndHeading_Aux1.Heading;
             }
         }
         public override int Interval
@@ -593,22 +581,22 @@ namespace Mivatix.Gps
 
                 if (str != null)
                 {
-                    var parse = str.Split(Convert.ToChar(","));
+                    var fields = str.Split(',');
 
                     // Messages with fewer than ten fields, an empty port field or no closing brace
                     // are ignored. The conversions below can still throw on non-numeric text.
-                    if (parse.Length < 10 || parse[3].Length < 1 || parse[9].IndexOf("}") < 0) return;
+                    if (fields.Length < 10 || fields[3].Length < 1 || fields[9].IndexOf("}") < 0) return;
 
-                    Port = Convert.ToChar(parse[3].Remove(0, 1));
-                    Decoder = Convert.ToChar(parse[4]);
+                    Port = Convert.ToChar(fields[3].Remove(0, 1));
+                    Decoder = Convert.ToChar(fields[4]);
                     // A decoder of 'C' is stored as mode 1, which maps to CMR, and anything else
                     // as mode 0, which maps to RTCM2.
                     Mode = (Byte)(Decoder.ToString() == "C" ? 1 : 0);
-                    RefID = Convert.ToInt32(parse[5]);
-                    TimeElapsed = Convert.ToInt32(parse[6]);
-                    nReceived = Convert.ToInt32(parse[7]);
-                    nCorrupt = Convert.ToInt32(parse[8]);
-                    LinkQuality = Convert.ToSingle(parse[9].Remove(parse[9].IndexOf("}"), 1));
+                    RefID = Convert.ToInt32(fields[5]);
+                    TimeElapsed = Convert.ToInt32(fields[6]);
+                    nReceived = Convert.ToInt32(fields[7]);
+                    nCorrupt = Convert.ToInt32(fields[8]);
+                    LinkQuality = Convert.ToSingle(fields[9].Remove(fields[9].IndexOf("}"), 1));
                 }
             }
 
