@@ -469,7 +469,7 @@ namespace Mivatix.Gps
             }
 
             // Wait for transmission to complete before reading.
-            // Important note! The SerialPortAdapter C# class implements the read timeout functionality in an
+            // Important note! The SerialPort C# class implements the read timeout functionality in an
             // unexpected manner where the thread is halted until the receive timout occurs. Therefor the Read
             // method, which will read whatever is in the buffer and return, has to be used to capture the data
             // rather than ReadLine (which will wait for the EOL character).
